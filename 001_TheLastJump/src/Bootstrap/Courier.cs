@@ -1,0 +1,5 @@
+/*
+ * Courier values; a join can be refused as UnknownCourier.
+ */
+namespace TheLastJump.Bootstrap;
+public enum Courier { Milla, Fenn }

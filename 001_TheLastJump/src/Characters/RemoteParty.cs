@@ -1,0 +1,59 @@
+/*
+ * Tracks the remote copies of up to twelve players, one slot each, with no copy for this screen's
+ * own slot. It keeps the two courier rigs it is given, and the three per-slot arrays share the
+ * slot index. Dispose disposes each existing copy once; later calls do nothing.
+ */
+using System;
+using UnityEngine;
+using TheLastJump.Networking;
+using TheLastJump.Rope;
+
+namespace TheLastJump.Characters
+{
+    /// <summary>The remote copies of the other players in the session.</summary>
+    internal sealed partial class RemoteParty : IDisposable
+    {
+        readonly CourierAnimator _milla, _fenn;
+        readonly int _localSlot;
+        bool _disposed;
+
+        /// <summary>
+        /// The root of the copy for a slot, so the camera can be steered by it. Null while
+        /// that slot has no copy.
+        /// </summary>
+        internal Transform Root(int slot) { return _copies[slot] == null ? null : _copies[slot].Root; }
+
+        readonly RemoteCourier[] _copies = new RemoteCourier[12];
+        readonly SeatFrame[] _previous = new SeatFrame[12];
+        readonly byte[] _warp = new byte[12];
+
+        /// <param name="localSlot">
+        /// This screen's own player, which gets no remote copy.
+        /// </param>
+        public RemoteParty(int localSlot, CourierAnimator milla, CourierAnimator fenn)
+        {
+            // Casting to uint turns negative values into large ones, so one comparison rejects
+            // both ends of the range.
+            if ((uint)localSlot >= 12)
+                throw new ArgumentOutOfRangeException(nameof(localSlot));
+            if (!milla || !fenn) throw new ArgumentException("Both courier rigs are required.");
+            _milla = milla; _fenn = fenn; _localSlot = localSlot;
+        }
+
+        /// <summary>
+        /// Draws every other player from the sample without meadow or rope context.
+        /// </summary>
+        public void Present(in MeadowSample sample)
+        {
+            Present(sample, default, default);
+        }
+
+        public void Dispose()
+        {
+            if (_disposed) return;
+            _disposed = true;
+            // Empty slots are skipped by the null-conditional call.
+            foreach (var c in _copies) c?.Dispose();
+        }
+    }
+}

@@ -1,0 +1,5 @@
+/*
+ * Three contest types, each stored in one byte.
+ */
+namespace TheLastJump.GameModes;
+internal enum ContestKind : byte { Chase, Race, Thief }

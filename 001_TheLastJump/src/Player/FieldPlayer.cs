@@ -1,0 +1,31 @@
+/*
+ * Player movement states, and the commands a player can issue for moving, round control, stats,
+ * menus and power-ups.
+ */
+using TheLastJump.Rope;
+using Unity.Netcode;
+using Unity.Netcode.Components;
+using UnityEngine;
+using UnityEngine.UI;
+namespace TheLastJump.Player;
+public enum MovementState
+{
+    Grounded,
+    Jumping,
+    Knockback,
+    Recovery,
+    Diving
+}
+internal enum FieldCommand
+{
+    Up,
+    Left,
+    Down,
+    Right,
+    Jump,
+    Sprint,
+    StartRound,
+    Stats,
+    ReturnToMenu,
+    Power
+}
