@@ -458,7 +458,7 @@ internal sealed class MeadowParty : ITrickArena
             bool active = _game.CanCompete(i);
             // Runners out of competition are still simulated, with empty input.
             if (!active) input = default;
-            if (active && powers != null && _game.Rules.Tricks != TrickMode.None)
+            if (active && powers != null && _game.Rules.Tricks != TrickSet.None)
             {
                 var effect = powers.Movement(i);
                 runner.Motor.Simulate(seconds, effect.Apply(input), effect.Speed, effect.Wind);

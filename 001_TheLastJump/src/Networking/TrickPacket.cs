@@ -117,7 +117,7 @@ namespace TheLastJump.Networking
                     BinaryPrimitives.ReadInt16LittleEndian(tail.Slice(14))) / Millimetres;
                 // A cast needs a trick kind the rules allow, a playing owner within capacity, a
                 // finite origin and vector, and a target exactly when the kind is single-target.
-                if (kind < PowerUpKind.ExtendRope || !TrickRules.Allowed(kind, frame.Match.Rules.Tricks) ||
+                if (kind < PowerUpKind.Whirlwind || !TrickRules.Allowed(kind, frame.Match.Rules.Tricks) ||
                     owner >= frame.Capacity || !frame[owner].Playing ||
                     !float.IsFinite(origin.sqrMagnitude) || !float.IsFinite(vector.sqrMagnitude) ||
                     (TrickRules.Single(kind) != target >= 0)) return false;

@@ -152,7 +152,7 @@ internal sealed class FieldBindings {
 	/// Movement on a pad always reads as the left stick; other commands use the German label of the
 	/// effective control.
 	/// </summary>
-	internal string Label(FieldCommand command, bool pad) {
+	internal string Label(FieldCommand command, bool pad = false) {
 		var index = (int)command;
 		if (pad) {
 			return index < FirstButton

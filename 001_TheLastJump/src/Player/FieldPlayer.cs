@@ -2,6 +2,7 @@
  * Player movement states, and the commands a player can issue for moving, round control, stats,
  * menus and power-ups.
  */
+global using RunnerState = TheLastJump.Player.MovementState;
 using TheLastJump.Rope;
 using Unity.Netcode;
 using Unity.Netcode.Components;
@@ -14,7 +15,9 @@ public enum MovementState
     Jumping,
     Knockback,
     Recovery,
-    Diving
+    Diving,
+    // Other names callers use for the same values.
+    Running = Grounded, Airborne = Jumping, Rising = Jumping, Landing = Recovery
 }
 internal enum FieldCommand
 {

@@ -254,7 +254,7 @@ namespace TheLastJump.PowerUps
             PowerUpKind.Shield => !Shield,
             PowerUpKind.Turbo => turboLeft == 0f,
             PowerUpKind.DoublePoints => DoubleLeft == 0f,
-            _ => Held >= PowerUpKind.FreezeRope && (byte)Held <= 11,
+            _ => Held >= PowerUpKind.Whirlwind && (byte)Held <= 11,
         };
     }
 }

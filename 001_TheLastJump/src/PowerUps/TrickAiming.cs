@@ -2,6 +2,9 @@
  * Keeps a player's trick-aiming state and turns a pointer ray into a ground offset along the
  * player's forward direction, limited to the trick range.
  */
+using TheLastJump.Bootstrap;
+using TheLastJump.GameModes;
+using TheLastJump.Networking;
 using UnityEngine;
 
 namespace TheLastJump.PowerUps
@@ -31,6 +34,68 @@ namespace TheLastJump.PowerUps
         {
             _aiming = 0;
             HasTarget = false;
+        }
+
+        /// <summary>
+        /// Runs once per physics step. A press of a kind that needs no aim activates at once; a
+        /// press of an aimed kind starts aiming at that pickup, the preview follows the camera
+        /// while the button is held, and release activates when there is a target. Aiming ends
+        /// when the held pickup changes.
+        /// </summary>
+        internal bool Sample(bool pressed, bool held, in PowerStatus status, int slot, Vector3 feet,
+            MeadowParty party, int limit, MeadowFrame guest, out TrickAim target, bool teamAttack)
+        {
+            target = new TrickAim(Vector2.zero);
+            if (Active && status.PickupId != _aiming) Cancel();
+            if (!Active)
+            {
+                if (!pressed || status.PickupId == 0) return false;
+                if (!TrickRules.NeedsAim(status.Held)) return true;
+                _aiming = status.PickupId;
+            }
+            var look = _camera.transform;
+            Vector2 origin = TrickRules.Flat(feet), forward = TrickRules.Flat(look.forward).normalized;
+            // Throws land where the camera's centre ray meets the ground; other kinds keep the
+            // forward direction, and single-target kinds take the cheapest runner they may affect.
+            Vector2 vector = TrickRules.Throw(status.Held)
+                ? GroundAim(new Ray(look.position, look.forward), feet, forward, _tuning.ThrowRange) : forward;
+            int chosen = -1;
+            if (TrickRules.Single(status.Held))
+            {
+                float best = float.PositiveInfinity;
+                Seat(slot, party, guest, out _, out int team);
+                for (int i = 0; i < limit; i++)
+                {
+                    if (!Seat(i, party, guest, out var at, out int other) ||
+                        !MatchRules.MayAffect(slot, i, team, other, teamAttack)) continue;
+                    float cost = TrickRules.TargetCost(at - origin, forward, _tuning);
+                    if (cost < best) { best = cost; chosen = i; }
+                }
+            }
+            HasTarget = chosen >= 0 || !TrickRules.Single(status.Held);
+            var aim = new TrickAim(vector, chosen);
+            Preview = new TrickCast(status.Held, slot, origin, in aim);
+            if (held) return false;
+            bool fire = HasTarget;
+            Cancel();
+            target = aim;
+            return fire;
+        }
+
+        static bool Seat(int slot, MeadowParty party, MeadowFrame guest, out Vector2 position, out int team)
+        {
+            // The host asks the party, which knows only runners that may compete; a guest reads the
+            // playing seats of its latest frame.
+            position = default; team = 0;
+            if (guest == null)
+            {
+                bool found = party.RunnerAt(slot, out var runner);
+                position = runner.Position; team = runner.Team;
+                return found;
+            }
+            if (slot >= guest.Capacity || !guest[slot].Playing || guest.Match.Out(slot)) return false;
+            position = TrickRules.Flat(guest[slot].Motion.Position); team = guest.Match.TeamOf(slot);
+            return true;
         }
 
         internal static Vector2 GroundAim(

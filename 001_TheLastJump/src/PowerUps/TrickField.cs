@@ -39,6 +39,21 @@ namespace TheLastJump.PowerUps
             _teamAttack = teamAttack;
         }
 
+        internal bool TryCast(ITrickArena arena, int slot, PowerUpKind kind, in TrickAim aim)
+        {
+            // A cast needs a kind this round allows, a present caster, a finite aim, a target the
+            // caster may affect exactly when the kind is single-target, and no Busy refusal.
+            int target = TrickRules.Single(kind) ? aim.Target : -1;
+            if (!TrickRules.Allowed(kind, _choices) || !arena.RunnerAt(slot, out TrickRunner caster) ||
+                !float.IsFinite(aim.Vector.sqrMagnitude) || State.Busy(kind, slot, target)) return false;
+            if (TrickRules.Single(kind) && (!arena.RunnerAt(target, out TrickRunner other) ||
+                !MatchRules.MayAffect(slot, target, caster.Team, other.Team, _teamAttack))) return false;
+            // Throws land at most ThrowRange away; every other kind keeps only the aim's direction.
+            Vector2 vector = TrickRules.Throw(kind) ? Vector2.ClampMagnitude(aim.Vector, _tuning.ThrowRange) : aim.Vector.normalized;
+            State.Casts[State.Count++] = new TrickCast(kind, slot, caster.Position, new TrickAim(vector, target));
+            return true;
+        }
+
         internal void Step(ITrickArena arena, float delta)
         {
             // With no tricks chosen, player statuses are left untouched as well.

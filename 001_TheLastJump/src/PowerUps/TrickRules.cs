@@ -30,11 +30,11 @@ namespace TheLastJump.PowerUps
 
         internal static bool Allowed(PowerUpKind kind, TrickSet choices)
         {
-            // Kinds from Swap down to Whirlwind in enum order are always allowed; each later kind
-            // needs its own bit in choices, at kind minus Gust, so Gust uses bit 0.
-            if (kind < PowerUpKind.Whirlwind || kind > PowerUpKind.Reverse) return false;
-            if (kind <= PowerUpKind.Swap) return true;
-            return (choices & (TrickSet)(1 << kind - PowerUpKind.Gust)) != 0;
+            // Kinds before Whirlwind in enum order are always allowed; each trick kind up to Leaves
+            // needs its own bit in choices, at kind minus Whirlwind, so Whirlwind uses bit 0.
+            if (kind > PowerUpKind.Leaves) return false;
+            if (kind < PowerUpKind.Whirlwind) return true;
+            return (choices & (TrickSet)(1 << kind - PowerUpKind.Whirlwind)) != 0;
         }
 
         internal static bool Single(PowerUpKind kind) { return kind == PowerUpKind.Swap || kind == PowerUpKind.Gust; }

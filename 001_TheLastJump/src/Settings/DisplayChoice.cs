@@ -28,7 +28,7 @@ namespace TheLastJump.Settings
             _ => false
         } && (Mode == WindowMode.Keep
             ? Width == 0 && Height == 0
-            : Mode is WindowMode.Windowed or WindowMode.BorderlessWindow or WindowMode.Fullscreen
+            : Mode is WindowMode.Windowed or WindowMode.Borderless or WindowMode.Exclusive
                 && Width > 0 && Height > 0);
 
         /// <summary>

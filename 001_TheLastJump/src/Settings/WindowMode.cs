@@ -1,5 +1,5 @@
 /*
- * Window modes a display choice can name, including Current.
+ * Window modes a display choice can name, including Keep.
  */
 namespace TheLastJump.Settings;
-internal enum WindowMode { Current, Exclusive, Borderless, Windowed }
+internal enum WindowMode { Keep, Exclusive, Borderless, Windowed }

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using TheLastJump.Player;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Utilities;
 using UnityEngine.UIElements;
 
 namespace TheLastJump.UI

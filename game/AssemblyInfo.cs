@@ -1,0 +1,2 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TheLastJump.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Start")]
