@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         internal bool _destroyed;
         public string name { get; set; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public static implicit operator bool(Object o) => o is not null && !o._destroyed;
         public static bool operator ==(Object a, Object b) => a is null || a._destroyed ? b is null || b._destroyed : ReferenceEquals(a, b);
@@ -24,11 +23,7 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { if (o) PlayerLoop.Doomed.Add(o); }
         public static void Destroy(Object o, float t) => Destroy(o);
-        public static void DestroyImmediate(Object o) { if (o) o.DestroyNow(); }
         internal virtual void DestroyNow() => _destroyed = true;
-        public static void DontDestroyOnLoad(Object o) { var go = o as GameObject ?? (o as Component)?.gameObject; if (go) go.transform.root.gameObject._scene = Scene.Persistent; }
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g._components).OfType<T>().Where(c => c).ToArray();
 
@@ -41,7 +36,7 @@ namespace UnityEngine
         // hierarchy are pointed at their copies, as the engine does.
         static Object Clone(Object original, Transform parent, bool worldStays)
         {
-            if (original is not GameObject && original is not Component) return CopyFields(original, new Dictionary<object, object>());
+            if (original is not GameObject && original is not Component) return CopyFields(original);
             var source = original as GameObject ?? ((Component)original).gameObject;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var copy = CloneTree(source, map);
@@ -78,7 +73,7 @@ namespace UnityEngine
 
         static object MemberwiseCopy(object o) => typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, null);
 
-        static Object CopyFields(Object original, Dictionary<object, object> map)
+        static Object CopyFields(Object original)
         {
             var copy = (Object)MemberwiseCopy(original);
             copy.name = original.name + "(Clone)";
@@ -92,9 +87,9 @@ namespace UnityEngine
                 {
                     var value = f.GetValue(copy);
                     if (value is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(copy, mapped);
-                    else if (value is IList list && !f.FieldType.IsValueType && value is not string && list.GetType().IsArray)
+                    else if (value is Array array)
                     {
-                        var arr = (Array)((Array)list).Clone(); bool changed = false;
+                        var arr = (Array)array.Clone(); bool changed = false;
                         for (int i = 0; i < arr.Length; i++) if (arr.GetValue(i) is Object e && map.TryGetValue(e, out var m)) { arr.SetValue(m, i); changed = true; }
                         if (changed) f.SetValue(copy, arr);
                     }
@@ -102,7 +97,6 @@ namespace UnityEngine
         }
     }
 
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
 
     public partial class GameObject : Object
@@ -241,38 +235,31 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; }
         public Coroutine StartCoroutine(IEnumerator routine) { var c = new Coroutine(this, routine); PlayerLoop.Coroutines.Add(c); c.Step(); return c; }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (var c in PlayerLoop.Coroutines) if (c.Owner == this) c.Done = true; }
-        public static void print(object message) => Debug.Log(message);
     }
 
-    // Runs a coroutine once per frame after Update; yield null waits a frame, WaitForSeconds waits game time.
+    // Runs a coroutine once per frame after Update; yield null waits a frame.
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
         readonly Stack<IEnumerator> _stack = new();
         internal bool Done;
-        double _resumeAt;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { Owner = owner; _stack.Push(routine); }
         internal void Step()
         {
-            if (Done || Time.timeAsDouble < _resumeAt) return;
+            if (Done) return;
             if (!Owner || !Owner.gameObject.activeInHierarchy) { Done = true; return; }
             while (_stack.Count > 0)
             {
                 var top = _stack.Peek();
                 if (!top.MoveNext()) { _stack.Pop(); continue; }
                 if (top.Current is IEnumerator inner) { _stack.Push(inner); continue; }
-                if (top.Current is WaitForSeconds w) _resumeAt = Time.timeAsDouble + w.Seconds;
                 return;
             }
             Done = true;
         }
     }
     public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
 
     public partial class ScriptableObject : Object
     {
@@ -292,13 +279,8 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (_parent == null) return; _parent._children.Remove(this); _parent._children.Insert(Math.Clamp(i, 0, _parent._children.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
         public Transform Find(string n) { foreach (var c in _children) if (c.name == n) return c; return null; }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public new string name { get => _gameObject.name; set => _gameObject.name = value; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -318,7 +300,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
         public Quaternion rotation
         {
@@ -332,22 +313,14 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p) { var s = lossyScale; var l = Quaternion.Inverse(rotation) * (p - position); return new(l.x / s.x, l.y / s.y, l.z / s.z); }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformVector(Vector3 v) { var s = lossyScale; var l = Quaternion.Inverse(rotation) * v; return new(l.x / s.x, l.y / s.y, l.z / s.z); }
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Rotate(Vector3 e) => localRotation = _localRotation * Quaternion.Euler(e);
-        public void Rotate(Vector3 axis, float angle) => localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public void LookAt(Transform target) => LookAt(target.position);
     }
@@ -360,10 +333,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
         public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) => sizeDelta = axis == Axis.Horizontal ? new(size, sizeDelta.y) : new(sizeDelta.x, size);
-        public enum Axis { Horizontal, Vertical }
     }
 }

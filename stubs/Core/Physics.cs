@@ -1,5 +1,5 @@
 // Stand-in for the engine (Unity physics): axis-aligned box colliders, ray casts against them, a character controller
-// that slides on their tops, and the Rigidbody values the code reads.
+// that slides on their tops, and a plain Rigidbody.
 using System;
 using System.Linq;
 
@@ -50,7 +50,6 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
         {
             hit = default; bool found = false;
@@ -74,12 +73,8 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float skinWidth { get; set; } = 0.08f;
         public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
-        public float minMoveDistance { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         public CollisionFlags Move(Vector3 motion)
         {
@@ -96,21 +91,11 @@ namespace UnityEngine
             transform.position = target;
             velocity = Time.deltaTime > 0f ? (target - start) / Time.deltaTime : Vector3.zero;
             isGrounded = (flags & CollisionFlags.Below) != 0;
-            return collisionFlags = flags;
+            return flags;
         }
-        public bool SimpleMove(Vector3 speed) { Move((speed + Physics.gravity) * Time.deltaTime); return isGrounded; }
     }
 
-    public partial class Rigidbody : Component
-    {
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 linearVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-    }
+    public partial class Rigidbody : Component { }
 
     public partial struct LayerMask
     {

@@ -122,11 +122,8 @@ namespace UnityEngine
         static double _time;
         public static float time => (float)timeAsDouble;
         public static double fixedTimeAsDouble { get; internal set; }
-        public static float fixedTime => (float)fixedTimeAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double unscaledTimeAsDouble => realtimeSinceStartupAsDouble;
-        public static float unscaledTime => (float)realtimeSinceStartupAsDouble;
         public static int frameCount { get; internal set; }
     }
 
@@ -143,7 +140,6 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write("Fehler: ", message);
         public static void LogException(Exception e) => Write("Ausnahme: ", e);
         public static void LogException(Exception e, Object context) => Write("Ausnahme: ", e);
-        public static void Assert(bool condition, string message = null) { if (!condition) LogError(message ?? "Assertion failed"); }
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WebGLPlayer = 17 }
@@ -162,9 +158,7 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static string absoluteURL => "";
         public static CancellationToken exitCancellationToken => Exit.Token;
-        public static bool QuitRequested { get; private set; }
-        public static event Action quitting;
-        public static void Quit() { if (QuitRequested) return; QuitRequested = true; Exit.Cancel(); quitting?.Invoke(); }
+        public static void Quit() => Exit.Cancel();
         public static bool CanStreamedLevelBeLoaded(string name) => SceneManager.Builders.ContainsKey(name);
     }
 
@@ -186,7 +180,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Finish() { isDone = true; completed?.Invoke(this); }
     }
@@ -203,7 +196,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public readonly float min; public MinAttribute(float min) { this.min = min; } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
@@ -235,14 +227,12 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene : IEquatable<Scene>
     {
-        internal static readonly Scene Persistent = new("DontDestroyOnLoad", -1);
         readonly string _name; readonly int _handle;
         internal Scene(string name, int handle) { _name = name; _handle = handle; }
         public string name => _name;
         public int handle => _handle;
         public bool isLoaded => _name != null;
         public bool IsValid() => _name != null;
-        public GameObject[] GetRootGameObjects() { var self = this; return GameObject.All.Where(g => g.transform.parent == null && g._scene == self).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a._handle == b._handle && a._name == b._name;
         public static bool operator !=(Scene a, Scene b) => !(a == b);
         public bool Equals(Scene o) => this == o;
@@ -258,11 +248,9 @@ namespace UnityEngine.SceneManagement
         static int _handles;
         internal static Scene? Loading;
         static readonly List<(string, AsyncOperation)> Pending = new();
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         public static void Register(string name, Action build) => Builders[name] = build;
         public static Scene GetActiveScene() => _active;
-        public static void LoadScene(string name) => LoadNow(name);
         public static AsyncOperation LoadSceneAsync(string name) { var op = new AsyncOperation(); Pending.Add((name, op)); return op; }
 
         internal static void FinishLoads()
@@ -274,13 +262,11 @@ namespace UnityEngine.SceneManagement
         static void LoadNow(string name)
         {
             if (!Builders.TryGetValue(name, out var build)) throw new ArgumentException($"Scene '{name}' couldn't be loaded because it has not been added to the build settings.");
-            foreach (var go in GameObject.All.Where(g => g.transform.parent == null && g._scene != Scene.Persistent).ToList()) go.DestroyNow();
+            foreach (var go in GameObject.All.Where(g => g.transform.parent == null).ToList()) go.DestroyNow();
             var scene = new Scene(name, ++_handles);
             _active = scene;
             Loading = scene;
             try { build(); } finally { Loading = null; }
-            sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }
     }
-    public enum LoadSceneMode { Single, Additive }
 }
