@@ -11,5 +11,4 @@ namespace UnityEngine.SceneManagement { }
 namespace Unity.Cinemachine { }
 namespace Unity.Netcode { }
 namespace Unity.Netcode.Transports.UTP { }
-namespace Unity.Netcode.Components { }
 namespace Unity.Collections { }

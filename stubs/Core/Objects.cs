@@ -199,6 +199,7 @@ namespace UnityEngine
             Walk(transform);
             return found.ToArray();
         }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (var t = transform; t != null; t = t.parent) if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.GetComponent<T>(); if (c != null) return c; }
@@ -334,5 +335,8 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
         public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        public enum Axis { Horizontal, Vertical }
+        /// <summary>Sets the size along one axis; without a layout pass the size is the sizeDelta.</summary>
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) { var d = sizeDelta; d[(int)axis] = size; sizeDelta = d; }
     }
 }

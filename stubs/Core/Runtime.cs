@@ -173,8 +173,14 @@ namespace UnityEngine
         public static string GetString(string key, string fallback = "") => Values.TryGetValue(key, out var v) ? v : fallback;
         public static void SetString(string key, string value) => Values[key] = value;
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void Save() { Directory.CreateDirectory(Application.persistentDataPath); File.WriteAllText(FilePath, JsonSerializer.Serialize(Values)); }
+        public static void Save()
+        {
+            try { Directory.CreateDirectory(Application.persistentDataPath); File.WriteAllText(FilePath, JsonSerializer.Serialize(Values)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { throw new PlayerPrefsException(e.Message); }
+        }
     }
+
+    public sealed class PlayerPrefsException : Exception { public PlayerPrefsException(string error) : base(error) { } }
 
     public partial class AsyncOperation : YieldInstruction
     {

@@ -2,4 +2,4 @@
  * Three contest types, each stored in one byte.
  */
 namespace TheLastJump.GameModes;
-internal enum ContestKind : byte { Chase, Race, Thief }
+internal enum ContestKind : byte { Chase, Race, Thief, Survival = Chase, Group = Chase, FreeWiesn = Chase }

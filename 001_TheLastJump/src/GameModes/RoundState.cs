@@ -8,5 +8,6 @@ public enum RoundState
     Countdown,
     Running,
     Finished,
-    Gathering
+    Gathering,
+    Lobby = Roaming
 }
