@@ -83,6 +83,7 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
         public Vector2Control scroll { get; }
+        public ButtonControl rightButton => TryGetChildControl<ButtonControl>("rightButton");
 
         /// <summary>Host input: adds to this frame's delta (and the position); several calls before one Update sum up.</summary>
         public void Move(Vector2 by)

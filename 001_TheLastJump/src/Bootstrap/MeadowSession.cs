@@ -230,7 +230,7 @@ namespace TheLastJump.Bootstrap
                 _received |= _viewer.Present(this, _paused,
                     _input.ShowStats, _input.UsingGamepad);
                 _hud.PresentConnection(false, null, _received, _viewer.Count,
-                    PlayerLimit, _link.Ping(), _viewer.Loss, _paused, _input.UsingGamepad);
+                    PlayerLimit, _link.Ping(Unity.Netcode.NetworkManager.ServerClientId), _viewer.Loss, _paused, _input.UsingGamepad, null);
                 return;
             }
             // The conversation is blocked while paused, during a paused talk, or while stats show,

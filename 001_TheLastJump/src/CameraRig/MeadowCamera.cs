@@ -10,6 +10,7 @@ using TheLastJump.Settings;
 using TheLastJump.Bootstrap;
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace TheLastJump.CameraRig
 {
@@ -25,6 +26,7 @@ namespace TheLastJump.CameraRig
         [SerializeField] private PlayerMotor _player;
         [SerializeField] private CinemachineCamera _follow;
         [SerializeField] private Camera _view;
+        [SerializeField] private Volume _volume;
         [SerializeField, Min(1f)] private float _halfWidth = 28f;
         [SerializeField, Min(1f)] private float _minSize = 5.2f;
         [SerializeField, Min(1f)] private float _maxSize = 24f;
@@ -44,7 +46,7 @@ namespace TheLastJump.CameraRig
 
         void Start()
         {
-            _graphics = MeadowGraphics.Apply(SceneFlow.Options.Graphics, _view);
+            _graphics = MeadowGraphics.Apply(SceneFlow.Options.Graphics, _view, _follow, _volume);
             // A Look option of 100 gives 1; InvertY flips only the vertical pan.
             float sensitivity = SceneFlow.Options.Look * 0.01f;
             _sensitivity = new Vector2(sensitivity,

@@ -49,7 +49,7 @@ namespace TheLastJump.Networking
         {
             _party = party;
             _game = game;
-            _group = new HostGroup(party, game);
+            _group = new HostGroup(party, game, Unity.Netcode.NetworkManager.ServerClientId);
             _link = link;
             _waiting = new int[party.Capacity];
             link.Joining += _group.Join;

@@ -81,6 +81,28 @@ namespace TheLastJump.Networking
             return true;
         }
 
+        public static int WriteState(Span<byte> data, MeadowFrame state)
+        {
+            // Header as TryReadState reads it; only occupied seats get a record and a mask bit.
+            data[0] = StateFormat;
+            data[1] = (byte)state.Capacity;
+            data[2] = (byte)state.State;
+            WriteDouble(data.Slice(5), state.Seconds);
+            WriteDouble(data.Slice(13), state.Clock);
+            WriteDouble(data.Slice(21), state.FinishTime);
+            int mask = 0, size = HeaderSize;
+            for (int slot = 0; slot < state.Capacity; slot++)
+            {
+                if (!state[slot].Occupied) continue;
+                mask |= 1 << slot;
+                WriteSeat(data.Slice(size), state[slot]);
+                size += SeatSize;
+            }
+
+            BinaryPrimitives.WriteUInt16LittleEndian(data.Slice(3), (ushort)mask);
+            return size;
+        }
+
         public static bool TryReadState(ReadOnlySpan<byte> data, MeadowFrame target)
         {
             if (data.Length < HeaderSize || data[0] != StateFormat)

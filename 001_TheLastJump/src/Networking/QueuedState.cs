@@ -60,6 +60,8 @@ namespace TheLastJump.Networking
 
         private readonly SeatFrame[] _seats = new SeatFrame[ScoreChase.MaxPlayerCount];
 
+        public SeatFrame this[int seat] => _seats[seat];
+
         public void Capture(
             double seconds,
             ScoreChase game,

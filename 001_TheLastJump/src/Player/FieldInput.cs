@@ -68,6 +68,8 @@ public sealed class FieldInput : MonoBehaviour {
 	internal bool CopyPressed =>
 		Keyboard.current != null && Keyboard.current.cKey.wasPressedThisFrame
 		&& (!_copyWithControl || Keyboard.current.ctrlKey.isPressed);
+	/// <summary>The camera pans while the right mouse button is held.</summary>
+	internal bool Panning => !MenuOpen && Mouse.current != null && Mouse.current.rightButton.isPressed;
 	public Vector2 MouseDelta => MenuOpen ? default : _mouse.ReadValue<Vector2>();
 	public Vector2 Stick => MenuOpen ? default : _stick.ReadValue<Vector2>();
 	public float Wheel => MenuOpen ? 0f : _wheel.ReadValue<float>();

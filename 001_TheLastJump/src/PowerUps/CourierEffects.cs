@@ -162,7 +162,7 @@ namespace TheLastJump.PowerUps
             // cap is the polar angle of the silhouette seen from the camera, where sight lines are
             // tangent and cos θ = R / d; e.g. 1.12 / 2.24 gives 60°.
             float cap = Mathf.Acos(1.12f / distance);
-            var blue = new Color(.18f, .85f, 1f), glow = new Color(.77f, 1f, 1f);
+            Color blue = new Color(.18f, .85f, 1f), glow = new Color(.77f, 1f, 1f);
             // The first two shells cover the part beyond the silhouette, from π down to cap; the
             // other four cover the near side from its centre out to cap, with alpha rising toward
             // the edge.

@@ -174,6 +174,24 @@ namespace TheLastJump.UI
             _standings.Present(game, _rows, showOverlay);
         }
 
+        /// <summary>
+        /// The same rows built from a received frame; the given slot is marked local (-1 for none).
+        /// </summary>
+        internal void Standings(MeadowFrame frame, int slot, bool showOverlay)
+        {
+            _rows.Clear();
+            var match = frame.Match;
+            for (var i = 0; i < frame.Capacity; i++)
+            {
+                var seat = frame[i];
+                if (seat.Occupied)
+                    _rows.Add(new(i, seat.Courier, i == slot,
+                        seat.Playing && (frame.State != RoundState.Finished || match.Rank(i) > 0),
+                        seat.Score, match.TeamOf(i), match.Rank(i), match.Out(i)));
+            }
+            _standings.Present(frame.State, _rows, showOverlay, match.Rules, match.Target);
+        }
+
         public void Present(ScoreChase game, bool paused, bool near, bool inside, bool stats,
             bool pad, bool control)
         {

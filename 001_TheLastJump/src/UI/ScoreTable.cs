@@ -65,6 +65,46 @@ namespace TheLastJump.UI
             if (State == GameModes.RoundState.Gathering && party != null)
                 Ready = party.CountReady(out Participants);
         }
+
+        /// <summary>
+        /// A guest's view for its slot, read from the confirmed frame at the smoothed clock.
+        /// </summary>
+        internal RoundReadout(in Networking.LiveMeadow live, int slot, GameModes.RoundSettings settings)
+        {
+            var frame = live.Confirmed;
+            var match = frame.Match;
+            State = live.State;
+            Score = frame[slot].Score;
+            Rules = match.Rules;
+            Team = match.TeamOf(slot);
+            Target = match.Target;
+            Decision = match.Decision;
+            StartIssue = null;
+            Eliminated = match.Out(slot);
+            HasResult = match.Rank(slot) > 0;
+            Elapsed = State is GameModes.RoundState.Running or GameModes.RoundState.Finished ? live.Clock : 0;
+            SecondsLeft = State switch
+            {
+                GameModes.RoundState.Gathering or GameModes.RoundState.Countdown => (int)System.Math.Ceiling(-live.Clock),
+                GameModes.RoundState.Running => (int)System.Math.Ceiling(frame.FinishTime - live.Clock),
+                _ => 0
+            };
+            Guest = true;
+            Delayed = live.Delayed;
+            Playing = frame[slot].Playing;
+            // The frame carries no overtime flag; a finish beyond the paced duration means one.
+            InOvertime = frame.FinishTime > match.Pace(settings.Duration);
+            // Counted like MeadowParty.CountReady, from the seats' grounded feet.
+            Ready = Participants = 0;
+            if (State == GameModes.RoundState.Gathering)
+                for (int i = 0; i < frame.Capacity; i++)
+                {
+                    var seat = frame[i];
+                    if (!seat.Occupied || !seat.Playing) continue;
+                    Participants++;
+                    if (settings.AtMeetingPoint(seat.Motion.Position, seat.Motion.State == Player.MovementState.Grounded)) Ready++;
+                }
+        }
     }
 
     /// One courier's row, already gathered from whatever game the host is running.
