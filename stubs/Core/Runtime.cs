@@ -49,6 +49,8 @@ namespace UnityEngine
                 foreach (var b in Live()) if (b._started && b.isActiveAndEnabled) Send(b, "FixedUpdate");
                 Time.inFixed = false;
             }
+            // Input is committed after FixedUpdate and before Update, as the engine's dynamic input update does.
+            UnityEngine.InputSystem.InputSystem.Update();
             BeforeUpdate?.Invoke();
             foreach (var b in Live()) if (b._started && b.isActiveAndEnabled) Send(b, "Update");
             Context.Run();

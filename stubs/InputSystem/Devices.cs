@@ -142,7 +142,7 @@ namespace UnityEngine.InputSystem
 
         internal static TDevice Current<TDevice>() where TDevice : InputDevice => s_Devices.OfType<TDevice>().LastOrDefault();
 
-        /// <summary>Host calls this once per frame before scripts run: commits host input, then reports presses and runs action callbacks.</summary>
+        /// <summary>PlayerLoop.Tick calls this once per frame before Update: commits host input, then reports presses and runs action callbacks.</summary>
         public static void Update()
         {
             updateCount++;

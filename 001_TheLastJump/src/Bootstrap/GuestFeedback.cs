@@ -56,6 +56,39 @@ namespace TheLastJump.Bootstrap
         }
 
         /// <summary>
+        /// Reads this seat's cues from the live frame: a reset on the first frame for the seat, a
+        /// count, start or finish on the round's changes, a swing on each new rope turn while
+        /// running, and movement and score cues from ReadMovement.
+        /// </summary>
+        private bool TryRead(in LiveMeadow live, out GuestCues cues)
+        {
+            cues = default;
+            var frame = live.Confirmed;
+            if (!Matches(frame)) return false;
+            var self = frame[_slot];
+            var state = live.State;
+            cues.Reset = _previous.Assignment != _assignment;
+            cues.Feet = self.Motion.Position;
+            cues.InRound = state == RoundState.Running;
+            int count = state == RoundState.Countdown ? (int)Math.Ceiling(-live.Clock) : 0;
+            if (state == RoundState.Running && _state == RoundState.Countdown) cues.Round = RoundCue.Start;
+            else if (state == RoundState.Finished && _state == RoundState.Running) cues.Round = RoundCue.Finish;
+            else if (count != 0 && count != _count) cues.Round = RoundCue.Count;
+            _count = count;
+            int turn = state == RoundState.Running ? SwingAudio.At(live.Rope) : 0;
+            if (turn != _turn && state == RoundState.Running)
+                cues.SwingDistance = SwingAudio.Distance(self.Motion.Position, _rope.Shape);
+            _turn = turn;
+            if (!cues.Reset) ReadMovement(in self, frame, ref cues);
+            _previous = self;
+            _state = state;
+            _clock = live.Clock;
+            _confirmedClock = frame.Clock;
+            _delayed = live.Delayed;
+            return true;
+        }
+
+        /// <summary>
         /// The seat must lie within the frame's capacity and still hold this guest's assignment, so
         /// a reused seat is not mistaken for this guest.
         /// </summary>

@@ -122,6 +122,36 @@ internal sealed partial class MeadowGuest : IDisposable
         link.Message += Receive;
     }
 
+    /// <summary>
+    /// Takes the host's packets (sent from id 0): the header names this guest's seat and the
+    /// sequence, and the state with its match and power sections follows. The first valid frame
+    /// creates the group for the seat and its assignment.
+    /// </summary>
+    void Receive(ulong peer, ArraySegment<byte> message)
+    {
+        var data = message.AsSpan();
+        if (peer != 0ul || data.Length < 11) return;
+        int slot = data[0];
+        uint sequence = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(data[1..]);
+        if (!MeadowMessages.TryReadState(data[11..], _incoming) || slot < 1 || slot >= _incoming.Capacity) return;
+        var now = Time.realtimeSinceStartupAsDouble;
+        _lastMessage = now;
+        if (_group == null || _group.Slot != slot || _group.Assignment != _incoming[slot].Assignment)
+        {
+            if (_incoming[slot].Assignment == 0 || slot >= ScoreChase.MaxPlayerCount) return;
+            _others?.Dispose();
+            _group = new GuestGroup(slot, _incoming[slot].Assignment);
+            _feedback = new GuestFeedback(_group, _round, _rope);
+            _others = new RemoteParty(slot, _milla, _fenn);
+        }
+        if (!_group.ReceiveFrame(_incoming)) return;
+        _clock.Receive(sequence, _incoming.Seconds, now, _link.Ping(0ul));
+        _latest.CopyFrom(_incoming);
+        int count = 0;
+        for (int i = 0; i < _latest.Capacity; i++) if (_latest[i].Occupied) count++;
+        Count = count;
+    }
+
     internal int Slot => _group?.Slot ?? -1;
 
     internal MeadowFrame Frame => _group == null ? null : _latest;

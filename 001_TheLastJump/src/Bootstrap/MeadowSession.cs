@@ -309,6 +309,24 @@ namespace TheLastJump.Bootstrap
             }
         }
 
+        /// <summary>
+        /// Shows a guest's received round: cues, rope, HUD, powers and couriers from the live
+        /// frame. Returns false while this guest's seat isn't in it yet.
+        /// </summary>
+        internal bool PresentGuest(GuestFeedback feedback, in LiveMeadow live, bool menu, bool stats, bool pad)
+        {
+            _guest = feedback;
+            feedback.Present(in live, _audio, _feedback, SceneFlow.Options.ReducedEffects);
+            _cord.Draw(live.Rope);
+            bool shown = _hud.PresentGuest(in live, feedback.Slot, feedback.Assignment, _round, menu,
+                Mathf.Abs(_player.transform.position.x) <= _shape.HalfSpan, stats, pad);
+            if (!shown) return false;
+            var frame = live.Confirmed;
+            PresentPowers(frame.Powers, feedback.Slot, menu, pad, 0f);
+            PresentCouriers(frame);
+            return true;
+        }
+
         void PresentPowers(PowerSnapshot powers, int slot, bool menu, bool pad, float ahead)
         {
             for (int kind = 0; kind < 4; kind++)

@@ -53,6 +53,20 @@ namespace TheLastJump.Characters
             return Present(displaySeconds, default, default, default);
         }
 
+        /// <summary>
+        /// Shows the interpolated pose at a display time; with a confirmed frame and a live clock
+        /// the run alignment adds its short lead toward the latest confirmed motion.
+        /// </summary>
+        internal bool Present(double displaySeconds, in MotionFrame confirmed, double liveSeconds,
+            in TheLastJump.Rope.RopeShape shape)
+        {
+            if (!Root || !_history.TrySample(displaySeconds, out var pose)) return false;
+            var position = confirmed.Seconds > 0
+                ? _run.Position(pose, confirmed, liveSeconds, shape) : pose.Position;
+            Apply(pose, position, false);
+            return true;
+        }
+
         private void Apply(in MotionFrame pose, Vector3 position, bool snap)
         {
             Root.SetPositionAndRotation(position, Quaternion.Euler(0, pose.Yaw, 0));

@@ -48,6 +48,40 @@ namespace TheLastJump.Characters
             Present(sample, default, default);
         }
 
+        /// <summary>
+        /// Keeps one copy per occupied seat other than this screen's own: a new occupant or a
+        /// swap (a changed warp count) snaps a fresh pose, newer confirmed motion is added, and
+        /// every copy is shown at the sample's time. Emptied seats lose their copy.
+        /// </summary>
+        public void Present(in MeadowSample sample, in LiveMeadow live, RopeShape shape)
+        {
+            var frame = sample.Confirmed;
+            for (int slot = 0; slot < _copies.Length; slot++)
+            {
+                var seat = frame != null && slot < frame.Capacity && slot != _localSlot ? frame[slot] : default;
+                if (!seat.Occupied)
+                {
+                    _copies[slot]?.Dispose();
+                    _copies[slot] = null;
+                    _previous[slot] = default;
+                    continue;
+                }
+                byte warp = frame.Powers.Tricks.Players[slot].Warp;
+                if (_copies[slot] == null || _previous[slot].Assignment != seat.Assignment ||
+                    _previous[slot].Courier != seat.Courier)
+                {
+                    _copies[slot]?.Dispose();
+                    _copies[slot] = new RemoteCourier(seat.Courier == Bootstrap.Courier.Milla ? _milla : _fenn, slot);
+                    _copies[slot].Reset(seat.Motion);
+                }
+                else if (_warp[slot] != warp) _copies[slot].Reset(seat.Motion);
+                else if (seat.Motion.Seconds > _previous[slot].Motion.Seconds) _copies[slot].Add(seat.Motion);
+                _warp[slot] = warp;
+                _previous[slot] = seat;
+                _copies[slot].Present(sample.Seconds, seat.Motion, live.Clock, shape);
+            }
+        }
+
         public void Dispose()
         {
             if (_disposed) return;
