@@ -12,7 +12,7 @@ namespace UnityEngine
     public partial class Object
     {
         internal bool _destroyed;
-        public string name { get; set; }
+        public virtual string name { get; set; }
         public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public static implicit operator bool(Object o) => o is not null && !o._destroyed;
         public static bool operator ==(Object a, Object b) => a is null || a._destroyed ? b is null || b._destroyed : ReferenceEquals(a, b);
@@ -187,6 +187,7 @@ namespace UnityEngine
         internal bool _awoken, _started;
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject.transform;
+        public override string name { get => _gameObject.name; set => _gameObject.name = value; }
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public T GetComponent<T>() { foreach (var c in _gameObject._components) if (c is T t && c) return t; return default; }
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
@@ -282,7 +283,6 @@ namespace UnityEngine
         public Transform GetChild(int i) => _children[i];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
         public Transform Find(string n) { foreach (var c in _children) if (c.name == n) return c; return null; }
-        public new string name { get => _gameObject.name; set => _gameObject.name = value; }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)

@@ -45,6 +45,8 @@ namespace TheLastJump.GameModes
             Capacity = capacity;
             _roster = new RoundRoster(capacity, new MatchRules(ContestKind.Chase, TeamMode.Solo, 0,
                 (int)Math.Round(duration / 30f) * 30, 0));
+            // Slot 0 is this machine's courier, which plays from the start.
+            _roster.Playing[0] = true;
             _scores = new JumpScore[capacity];
             for (int i = 0; i < capacity; i++) _scores[i] = new JumpScore();
             FinishTime = PaceDuration;
