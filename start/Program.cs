@@ -78,9 +78,10 @@ static class Program
             case "up": Control(word[1], 0f); break;
             case "hold": Control(word[1], 1f); Run(Number(word[2])); Control(word[1], 0f); break;
             case "type":
-                var field = Visible().OfType<TextField>().FirstOrDefault(f => f.name == word[1]);
-                if (field == null) Console.WriteLine($"! kein Textfeld '{word[1]}'");
-                else field.value = word.Length > 2 ? word[2] : "";
+                var field = Visible().FirstOrDefault(f => f.name == word[1] && f is TextField or SliderInt);
+                if (field is TextField text) text.value = word.Length > 2 ? word[2] : "";
+                else if (field is SliderInt slider) slider.value = (int)Number(word[2]);
+                else Console.WriteLine($"! kein Eingabefeld '{word[1]}'");
                 break;
             case "mouse":
                 var by = word[2].Split(' ');

@@ -152,7 +152,8 @@ namespace UnityEngine
         /// <summary>Where saved files go: the TLJ_DATA environment variable, else the user's data folder.</summary>
         public static string persistentDataPath { get; set; } = Environment.GetEnvironmentVariable("TLJ_DATA")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TheLastJump");
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+        /// <summary>The game is built for the Windows player, so the stand-in runs as that player on every machine.</summary>
+        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
         public static bool isBatchMode { get; set; }
         public static bool isPlaying => true;
         public static bool IsPlaying(Object o) => true;
