@@ -12,6 +12,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using TheLastJump.Audio;
 using TheLastJump.Bootstrap;
 using TheLastJump.CameraRig;
@@ -137,8 +138,16 @@ static class Program
             bool faded = false;
             for (var t = text.transform; t != null; t = t.parent) faded |= t.GetComponent<CanvasGroup>() is { alpha: <= 0f };
             if (faded) continue;
-            lines.Add("| " + text.text.Replace("\n", " / "));
+            var shown = text.supportRichText ? Regex.Replace(text.text, "<[^>]*>", "") : text.text;
+            lines.Add("| " + shown.Replace("\n", " / "));
         }
+        // The rope's middle: 0° hangs at the feet, 180° is overhead.
+        var rope = UnityEngine.Object.FindObjectsByType<RopeView>(FindObjectsSortMode.None).FirstOrDefault();
+        if (rope != null && rope.Swing != Vector2.zero)
+            lines.Add($"| Seil {(Mathf.Atan2(-rope.Swing.x, -rope.Swing.y) * Mathf.Rad2Deg + 360f) % 360f:0}°");
+        // The compass arrow: up means ahead of the camera.
+        var bearing = GameObject.Find("Bearing");
+        if (bearing != null) lines.Add("| Pfeil " + "↑↖←↙↓↘→↗"[(int)Math.Round(bearing.transform.localRotation.eulerAngles.z / 45f + 8) % 8]);
         var screen = $"== {SceneManager.GetActiveScene().name} ==\n" + string.Join("\n", lines);
         if (screen == _shown) { Console.WriteLine("(unverändert)"); return; }
         _shown = screen;
