@@ -145,14 +145,24 @@ static class Program
         var rope = UnityEngine.Object.FindObjectsByType<RopeView>(FindObjectsSortMode.None).FirstOrDefault();
         if (rope != null && rope.Swing != Vector2.zero)
             lines.Add($"| Seil {(Mathf.Atan2(-rope.Swing.x, -rope.Swing.y) * Mathf.Rad2Deg + 360f) % 360f:0}°");
-        // The compass arrow: up means ahead of the camera.
+        // The compass arrow and the floating power-up badges: up means ahead of the camera.
         var bearing = GameObject.Find("Bearing");
-        if (bearing != null) lines.Add("| Pfeil " + "↑↖←↙↓↘→↗"[(int)Math.Round(bearing.transform.localRotation.eulerAngles.z / 45f + 8) % 8]);
+        if (bearing != null) lines.Add("| Pfeil " + Arrow(bearing.transform.localRotation.eulerAngles.z));
+        var courier = GameObject.Find("Courier");
+        foreach (var badge in GameObject.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None).Where(m => m.name.StartsWith("Badge ")))
+        {
+            var to = badge.transform.position - courier.transform.position;
+            to.y = 0f;
+            var ahead = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up);
+            lines.Add($"| Power-up {badge.sharedMesh.name} {Arrow(-Vector3.SignedAngle(ahead, to, Vector3.up))} {to.magnitude:0} m");
+        }
         var screen = $"== {SceneManager.GetActiveScene().name} ==\n" + string.Join("\n", lines);
         if (screen == _shown) { Console.WriteLine("(unverändert)"); return; }
         _shown = screen;
         Console.WriteLine(screen);
     }
+
+    static char Arrow(float degrees) => "↑↖←↙↓↘→↗"[(int)Math.Round(degrees / 45f + 16) % 8];
 
     static T Set<T>(T target, params (string Field, object Value)[] fields)
     {
