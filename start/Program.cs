@@ -7,12 +7,15 @@
  * sprites and animation clips are blank placeholders.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using TheLastJump.Audio;
 using TheLastJump.Bootstrap;
 using TheLastJump.CameraRig;
@@ -46,21 +49,40 @@ static class Program
         SceneManager.LoadSceneAsync("MainMenu");
         Run(0.1f);
         Show();
-        string line;
-        while (!Application.exitCancellationToken.IsCancellationRequested && (line = Console.ReadLine()) != null)
+        // Lines are read on their own thread; between two lines the game runs on in real time, as an
+        // engine does, so two started programs keep talking to each other.
+        var typed = new BlockingCollection<string>();
+        new Thread(() => { for (string l; (l = Console.ReadLine()) != null;) typed.Add(l); typed.CompleteAdding(); }) { IsBackground = true }.Start();
+        var idle = Stopwatch.StartNew();
+        double ran = 0;
+        while (!Application.exitCancellationToken.IsCancellationRequested && !typed.IsCompleted)
         {
+            if (!typed.TryTake(out var line, 1))
+            {
+                if (idle.Elapsed.TotalSeconds >= ran + Frame) { ran += Frame; PlayerLoop.Tick(Frame); }
+                continue;
+            }
             try { Do(line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries)); }
             catch (Exception e) { Console.WriteLine("! " + e.Message); }
             if (!Application.exitCancellationToken.IsCancellationRequested) Show();
+            idle.Restart();
+            ran = 0;
         }
         Console.WriteLine("(Programm beendet)");
         return 0;
     }
 
+    // Offline, commands run as fast as the machine allows; online, frames keep pace with real time,
+    // as the other program's do.
     static void Run(float seconds)
     {
+        var clock = Stopwatch.StartNew();
         for (int i = 0, n = Math.Max(1, (int)Math.Round(seconds / Frame)); i < n && !Application.exitCancellationToken.IsCancellationRequested; i++)
+        {
             PlayerLoop.Tick(Frame);
+            if (SceneFlow.Connection.Online)
+                while (clock.Elapsed.TotalSeconds < (i + 1) * Frame) Thread.Sleep(1);
+        }
     }
 
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

@@ -133,7 +133,11 @@ internal sealed partial class MeadowGuest : IDisposable
         if (peer != 0ul || data.Length < 11) return;
         int slot = data[0];
         uint sequence = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(data[1..]);
-        if (!MeadowMessages.TryReadState(data[11..], _incoming) || slot < 1 || slot >= _incoming.Capacity) return;
+        // The state body's length sits at byte 9; the match and power sections follow it.
+        int body = 11 + System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[9..]);
+        if (body > data.Length || !MeadowMessages.TryReadState(data[11..body], _incoming) || slot < 1 || slot >= _incoming.Capacity) return;
+        int match = body + MatchSnapshot.Size(_incoming.Capacity);
+        if (match > data.Length || !_incoming.Match.Read(data[body..], _incoming.Capacity) || !PowerPacket.Read(data[match..], _incoming)) return;
         var now = Time.realtimeSinceStartupAsDouble;
         _lastMessage = now;
         if (_group == null || _group.Slot != slot || _group.Assignment != _incoming[slot].Assignment)
@@ -143,6 +147,8 @@ internal sealed partial class MeadowGuest : IDisposable
             _group = new GuestGroup(slot, _incoming[slot].Assignment);
             _feedback = new GuestFeedback(_group, _round, _rope);
             _others = new RemoteParty(slot, _milla, _fenn);
+            // The own courier, hidden while joining, shows once a seat is given.
+            (_selected == Courier.Milla ? _milla : _fenn).gameObject.SetActive(true);
         }
         if (!_group.ReceiveFrame(_incoming)) return;
         _clock.Receive(sequence, _incoming.Seconds, now, _link.Ping(0ul));

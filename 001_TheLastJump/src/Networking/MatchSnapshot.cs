@@ -1,7 +1,7 @@
 /*
  * Holds the contest state the host replicates: rules, target, decision, and per seat a team, a
  * rank and an elimination bit. The host fills it with Capture and serializes it with Write; guests
- * copy it between frames or reset it to the standard rules with Clear.
+ * read it back with Read, copy it between frames or reset it to the standard rules with Clear.
  */
 using System;
 using TheLastJump.GameModes;
@@ -98,6 +98,28 @@ namespace TheLastJump.Networking
                 data[HeaderSize + i * 2 + 1] = _ranks[i];
             }
             return Size(capacity);
+        }
+
+        /// <summary>
+        /// Reads what Write wrote for the same capacity; false leaves this snapshot unchanged.
+        /// </summary>
+        internal bool Read(ReadOnlySpan<byte> data, int capacity)
+        {
+            if (data.Length < Size(capacity) || capacity > ScoreChase.MaxPlayerCount) return false;
+            Rules = new MatchRules((ContestKind)data[0], (TeamMode)(data[1] & 127), data[2],
+                System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[3..]),
+                System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[5..]),
+                (TrickSet)data[11], (data[1] & 128) != 0);
+            Target = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[7..]);
+            Decision = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[9..]);
+            _eliminated = 0;
+            for (var i = 0; i < capacity; i++)
+            {
+                _teams[i] = (byte)(data[HeaderSize + i * 2] & ~4);
+                if ((data[HeaderSize + i * 2] & 4) != 0) _eliminated |= 1 << i;
+                _ranks[i] = data[HeaderSize + i * 2 + 1];
+            }
+            return true;
         }
 
         private const int HeaderSize = 12;
