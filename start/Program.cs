@@ -119,11 +119,15 @@ static class Program
     }
 
     // A key name ("space", "e", "escape") or a mouse button ("leftButton", "rightButton").
-    static void Control(string name, float value)
+    // Several keys joined by '+' ("w+d") change together.
+    static void Control(string names, float value)
     {
-        InputDevice device = Keyboard.current.TryGetChildControl(name) != null ? Keyboard.current : Mouse.current;
-        if (device.TryGetChildControl(name) == null) throw new ArgumentException($"keine Taste '{name}'");
-        device.Set(name, value);
+        foreach (var name in names.Split('+'))
+        {
+            InputDevice device = Keyboard.current.TryGetChildControl(name) != null ? Keyboard.current : Mouse.current;
+            if (device.TryGetChildControl(name) == null) throw new ArgumentException($"keine Taste '{name}'");
+            device.Set(name, value);
+        }
         // The engine reads input once per frame; a press and its release need a frame between them.
         if (value > 0f) Run(Frame);
     }
