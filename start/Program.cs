@@ -49,8 +49,8 @@ static class Program
         SceneManager.LoadSceneAsync("MainMenu");
         Run(0.1f);
         Show();
-        // Lines are read on their own thread; between two lines the game runs on in real time, as an
-        // engine does, so two started programs keep talking to each other.
+        // Lines are read on their own thread. Offline the game moves only by typed lines; online it runs
+        // on in real time between them, so two started programs keep talking to each other.
         var typed = new BlockingCollection<string>();
         new Thread(() => { for (string l; (l = Console.ReadLine()) != null;) typed.Add(l); typed.CompleteAdding(); }) { IsBackground = true }.Start();
         var idle = Stopwatch.StartNew();
@@ -59,7 +59,7 @@ static class Program
         {
             if (!typed.TryTake(out var line, 1))
             {
-                if (idle.Elapsed.TotalSeconds >= ran + Frame) { ran += Frame; PlayerLoop.Tick(Frame); }
+                if (SceneFlow.Connection.Online && idle.Elapsed.TotalSeconds >= ran + Frame) { ran += Frame; PlayerLoop.Tick(Frame); }
                 continue;
             }
             try { Do(line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries)); }
