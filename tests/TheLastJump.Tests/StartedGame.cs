@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -41,8 +42,49 @@ sealed class StartedGame : IDisposable
         foreach (var line in lines) _process.StandardInput.WriteLine(line);
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (Prints() < lines.Length && !_process.HasExited && DateTime.UtcNow < deadline) Thread.Sleep(20);
-        Thread.Sleep(100);
+        Thread.Sleep(30);
         return Take();
+    }
+
+    string _screen = "";
+
+    /// <summary>Types a line and returns the last full screen printed so far.</summary>
+    internal string Look(string line)
+    {
+        Type(line);
+        return _screen;
+    }
+
+    /// <summary>Walks by the arrow shown beside a target ("Seilbär", "Seilmitte" or "Power-up"),
+    /// until its distance reaches the given metres or it leaves the screen.</summary>
+    internal void WalkTo(string target, int metres = 1)
+    {
+        Look("wait 0.1");
+        for (int step = 0; step < 60; step++)
+        {
+            var seen = Regex.Match(_screen, target == "Power-up" ? @"Power-up \w+ (.) (\d+) m" : target + @"\s+(\d+) m[\s\S]*Pfeil (.)");
+            if (!seen.Success) return;
+            var (arrow, distance) = target == "Power-up" ? (seen.Groups[1].Value, int.Parse(seen.Groups[2].Value))
+                : (seen.Groups[2].Value, int.Parse(seen.Groups[1].Value));
+            if (distance < metres) return;
+            var keys = "↑w →d ↓s ←a ↗w+d ↘s+d ↙s+a ↖w+a".Split(' ').First(k => k.StartsWith(arrow))[1..];
+            Look(FormattableString.Invariant($"hold {keys} {Math.Clamp((distance - 0.3) / 6, 0.05, 1):0.00}"));
+        }
+    }
+
+    /// <summary>Waits for the rope's middle to come round to the angle, then jumps; returns the screen after it.</summary>
+    internal string JumpAtRope(int degrees = 255)
+    {
+        for (int frame = 0; frame < 200; frame++)
+        {
+            var rope = Regex.Match(_screen, @"Seil (\d+)°");
+            int ahead = rope.Success ? (degrees - int.Parse(rope.Groups[1].Value) + 368) % 360 : 0;
+            if (rope.Success && ahead <= 16) break;
+            // The rope turns at least 204° a second; far off, most of the way is skipped at once.
+            Look(FormattableString.Invariant($"wait {Math.Max(0.02, ahead / 300.0):0.00}"));
+        }
+        Look("press space");
+        return Look("wait 1");
     }
 
     /// <summary>Waits up to the given seconds for a text and returns the output up to then.</summary>
@@ -63,6 +105,8 @@ sealed class StartedGame : IDisposable
         {
             var text = _output.ToString(_read, _output.Length - _read);
             _read = _output.Length;
+            int start = text.LastIndexOf("\n== ");
+            if (start >= 0 || text.StartsWith("== ")) _screen = text[(start + 1)..];
             return text;
         }
     }
