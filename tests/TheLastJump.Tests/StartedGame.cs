@@ -62,7 +62,10 @@ sealed class StartedGame : IDisposable
         Look("wait 0.1");
         for (int step = 0; step < 60; step++)
         {
-            var seen = Regex.Match(_screen, target == "Power-up" ? @"Power-up \w+ (.) (\d+) m" : target + @"\s+(\d+) m[\s\S]*Pfeil (.)");
+            // Of several badges the nearest is taken.
+            var seen = target == "Power-up"
+                ? Regex.Matches(_screen, @"Power-up \w+ (.) (\d+) m").MinBy(m => int.Parse(m.Groups[2].Value)) ?? Match.Empty
+                : Regex.Match(_screen, target + @"\s+(\d+) m[\s\S]*Pfeil (.)");
             if (!seen.Success) return;
             var (arrow, distance) = target == "Power-up" ? (seen.Groups[1].Value, int.Parse(seen.Groups[2].Value))
                 : (seen.Groups[2].Value, int.Parse(seen.Groups[1].Value));
