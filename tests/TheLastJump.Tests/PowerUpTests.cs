@@ -13,11 +13,29 @@ public class PowerUpTests
         game.Type("press e", "press e", "wait 0.1");
         game.WalkTo("Seilmitte");
         game.Type("wait 12");
-        for (int walk = 0; walk < 5 && !game.Look("wait 0.02").Contains("Aktivieren"); walk++) game.WalkTo("Power-up", 0);
+        for (int walk = 0; walk < 5 && !game.Look("wait 0.02").Contains("Aktivieren"); walk++) game.WalkTo(@"Power-up \w+", 0);
         Assert.Contains("| Aktivieren", game.Look("wait 0.02"));
         // The badge then counts down its seconds, or reads "Aktiv" while it lasts.
         var shown = game.Look("press q");
         Assert.DoesNotContain("Aktivieren", shown);
         Assert.Matches(new Regex(@"\| (Aktiv|(Seil-Turbo   )?\d+ [sm])\n"), shown);
+    }
+
+    [Fact]
+    public void An_online_host_casts_a_trick_the_round_allows()
+    {
+        using var game = new StartedGame();
+        game.Type("click multiplayer", "click group-start", "wait 1", "press escape", "click round-rules", "click tricks-open");
+        Assert.Contains("tricks-count: 8 von 8 aktiv", game.Type("click tricks-all"));
+        game.Type("click tricks-back", "click round-apply", "press escape");
+        game.WalkTo("Seilbär", 2);
+        game.Type("press e", "press e", "wait 0.1");
+        game.WalkTo("Seilmitte");
+        game.Type("wait 10");
+        // Stations offer kinds at random; the walk goes to one that is thrown or aimed.
+        for (int walk = 0; walk < 10 && !game.Look("wait 1").Contains("Halten zum Zielen"); walk++)
+            game.WalkTo(@"Power-up (Apple|Honey|Reverse|Leaves)", 0);
+        Assert.Contains("| Halten zum Zielen", game.Look("wait 0.02"));
+        Assert.DoesNotContain("Halten zum Zielen", game.Look("hold q 0.5"));
     }
 }

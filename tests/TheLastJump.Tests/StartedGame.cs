@@ -55,7 +55,8 @@ sealed class StartedGame : IDisposable
         return _screen;
     }
 
-    /// <summary>Walks by the arrow shown beside a target ("Seilbär", "Seilmitte" or "Power-up"),
+    /// <summary>Walks by the arrow shown beside a target ("Seilbär", "Seilmitte", or a badge pattern such as
+    /// @"Power-up \w+"),
     /// until its distance reaches the given metres or it leaves the screen.</summary>
     internal void WalkTo(string target, int metres = 1)
     {
@@ -63,11 +64,12 @@ sealed class StartedGame : IDisposable
         for (int step = 0; step < 60; step++)
         {
             // Of several badges the nearest is taken.
-            var seen = target == "Power-up"
-                ? Regex.Matches(_screen, @"Power-up \w+ (.) (\d+) m").MinBy(m => int.Parse(m.Groups[2].Value)) ?? Match.Empty
+            bool badge = target.StartsWith("Power-up");
+            var seen = badge
+                ? Regex.Matches(_screen, target + @" (.) (\d+) m").MinBy(m => int.Parse(m.Groups[^1].Value)) ?? Match.Empty
                 : Regex.Match(_screen, target + @"\s+(\d+) m[\s\S]*Pfeil (.)");
             if (!seen.Success) return;
-            var (arrow, distance) = target == "Power-up" ? (seen.Groups[1].Value, int.Parse(seen.Groups[2].Value))
+            var (arrow, distance) = badge ? (seen.Groups[^2].Value, int.Parse(seen.Groups[^1].Value))
                 : (seen.Groups[2].Value, int.Parse(seen.Groups[1].Value));
             if (distance < metres) return;
             var keys = "↑w →d ↓s ←a ↗w+d ↘s+d ↙s+a ↖w+a".Split(' ').First(k => k.StartsWith(arrow))[1..];
