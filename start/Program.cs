@@ -57,7 +57,7 @@ static class Program
         double ran = 0;
         while (!Application.exitCancellationToken.IsCancellationRequested && !typed.IsCompleted)
         {
-            if (!typed.TryTake(out var line, 1))
+            if (!typed.TryTake(out var line, SceneFlow.Connection.Online ? 1 : 50))
             {
                 if (SceneFlow.Connection.Online && idle.Elapsed.TotalSeconds >= ran + Frame) { ran += Frame; PlayerLoop.Tick(Frame); }
                 continue;
