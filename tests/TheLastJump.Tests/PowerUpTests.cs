@@ -32,9 +32,13 @@ public class PowerUpTests
         game.Type("press e", "press e", "wait 0.1");
         game.WalkTo("Seilmitte");
         game.Type("wait 10");
-        // Stations offer kinds at random; the walk goes to one that is thrown or aimed.
-        for (int walk = 0; walk < 10 && !game.Look("wait 1").Contains("Halten zum Zielen"); walk++)
+        // Stations offer kinds at random and respawn; the walk goes to one that is thrown or aimed,
+        // and a plain power-up picked up on the way is used up first.
+        for (int walk = 0; walk < 40 && !game.Look("wait 1").Contains("Halten zum Zielen"); walk++)
+        {
+            if (game.Look("wait 0.02").Contains("| Aktivieren")) game.Type("press q");
             game.WalkTo(@"Power-up (Apple|Honey|Reverse|Leaves)", 0);
+        }
         Assert.Contains("| Halten zum Zielen", game.Look("wait 0.02"));
         Assert.DoesNotContain("Halten zum Zielen", game.Look("hold q 0.5"));
     }
