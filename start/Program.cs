@@ -147,7 +147,7 @@ static class Program
         var lines = new List<string>();
         foreach (var e in Visible())
         {
-            string name = string.IsNullOrEmpty(e.name) ? "" : e.name;
+            string name = e.name ?? "";
             string off = e.enabledInHierarchy ? "" : " (gesperrt)";
             switch (e)
             {

@@ -9,9 +9,7 @@ public class PowerUpTests
     {
         using var game = new StartedGame();
         game.Type("click play", "wait 0.3");
-        game.WalkTo("Seilbär", 2);
-        game.Type("press e", "press e", "wait 0.1");
-        game.WalkTo("Seilmitte");
+        game.StartRound();
         game.Type("wait 12");
         for (int walk = 0; walk < 5 && !game.Look("wait 0.02").Contains("Aktivieren"); walk++) game.WalkTo(@"Power-up \w+", 0);
         Assert.Contains("| Aktivieren", game.Look("wait 0.02"));
@@ -28,9 +26,7 @@ public class PowerUpTests
         game.Type("click multiplayer", "click group-start", "wait 1", "press escape", "click round-rules", "click tricks-open");
         Assert.Contains("tricks-count: 8 von 8 aktiv", game.Type("click tricks-all"));
         game.Type("click tricks-back", "click round-apply", "press escape");
-        game.WalkTo("Seilbär", 2);
-        game.Type("press e", "press e", "wait 0.1");
-        game.WalkTo("Seilmitte");
+        game.StartRound();
         game.Type("wait 10");
         // Stations offer kinds at random and respawn; the walk goes to one that is thrown or aimed,
         // and a plain power-up picked up on the way is used up first.

@@ -77,8 +77,16 @@ sealed class StartedGame : IDisposable
         }
     }
 
-    /// <summary>Waits for the rope's middle to come round to the angle, then jumps; returns the screen after it.</summary>
-    internal string JumpAtRope(int degrees = 255)
+    /// <summary>From the meadow: talks to a keeper to start a round and walks to the rope's middle.</summary>
+    internal void StartRound()
+    {
+        WalkTo("Seilbär", 2);
+        Type("press e", "press e", "wait 0.1");
+        WalkTo("Seilmitte");
+    }
+
+    /// <summary>Waits for the rope's middle to come round to the angle, then jumps.</summary>
+    internal void JumpAtRope(int degrees = 255)
     {
         for (int frame = 0; frame < 200; frame++)
         {
@@ -89,7 +97,7 @@ sealed class StartedGame : IDisposable
             Look(FormattableString.Invariant($"wait {Math.Max(0.02, ahead / 300.0):0.00}"));
         }
         Look("press space");
-        return Look("wait 1");
+        Look("wait 1");
     }
 
     /// <summary>Waits up to the given seconds for a text and returns the output up to then.</summary>
