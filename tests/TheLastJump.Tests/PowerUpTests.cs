@@ -28,12 +28,14 @@ public class PowerUpTests
         game.Type("click tricks-back", "click round-apply", "press escape");
         game.StartRound();
         game.Type("wait 10");
-        // Stations offer kinds at random and respawn; the walk goes to one that is thrown or aimed,
-        // and a plain power-up picked up on the way is used up first.
+        // Stations offer kinds at random and refill once taken; the walk goes to one that is thrown or
+        // aimed, else takes any to make room, and a plain power-up held is used up first.
+        const string aimed = @"Power-up (Apple|Honey|Reverse|Leaves)";
         for (int walk = 0; walk < 40 && !game.Look("wait 1").Contains("Halten zum Zielen"); walk++)
         {
-            if (game.Look("wait 0.02").Contains("| Aktivieren")) game.Type("press q");
-            game.WalkTo(@"Power-up (Apple|Honey|Reverse|Leaves)", 0);
+            var screen = game.Look("wait 0.02");
+            if (screen.Contains("| Aktivieren")) game.Type("press q");
+            game.WalkTo(Regex.IsMatch(screen, aimed) ? aimed : @"Power-up \w+", 0);
         }
         Assert.Contains("| Halten zum Zielen", game.Look("wait 0.02"));
         Assert.DoesNotContain("Halten zum Zielen", game.Look("hold q 0.5"));
