@@ -27,8 +27,11 @@ public class GroupTests
         guest.Type("click group-back");
         Assert.Contains("| Gast  2/6", Join(guest, code));
         Assert.Contains("| Host  2/6", host.Type("wait 0.1"));
-        var before = Regex.Match(guest.Look("wait 0.1"), @"Seilmitte\s+(\d+) m").Value;
-        Assert.NotEqual(before, Regex.Match(guest.Look("hold d 1"), @"Seilmitte\s+(\d+) m").Value);
+        // The guest walks to the rope on its own prediction; the host counts it there, so the
+        // countdown starts at once for both.
+        guest.WalkTo("Seilmitte");
+        host.StartRound();
+        Assert.Contains("| Bereit zum Sprung", guest.Type("wait 0.5"));
     }
 
     [Fact]

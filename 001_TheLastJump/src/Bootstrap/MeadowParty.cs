@@ -124,8 +124,9 @@ internal sealed partial class MeadowGuest : IDisposable
 
     /// <summary>
     /// Takes the host's packets (sent from id 0): the header names this guest's seat and the
-    /// sequence, and the state with its match and power sections follows. The first valid frame
-    /// creates the group for the seat and its assignment.
+    /// sequence and this guest's last input the host took, and the state with its match and power
+    /// sections follows. The first valid frame creates the group for the seat and its assignment;
+    /// each frame then reconciles the predicted courier with the host's.
     /// </summary>
     void Receive(ulong peer, ArraySegment<byte> message)
     {
@@ -133,6 +134,7 @@ internal sealed partial class MeadowGuest : IDisposable
         if (peer != 0ul || data.Length < 11) return;
         int slot = data[0];
         uint sequence = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(data[1..]);
+        uint acknowledged = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(data[5..]);
         // The state body's length sits at byte 9; the match and power sections follow it.
         int body = 11 + System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[9..]);
         if (body > data.Length || !MeadowMessages.TryReadState(data[11..body], _incoming) || slot < 1 || slot >= _incoming.Capacity) return;
@@ -140,7 +142,8 @@ internal sealed partial class MeadowGuest : IDisposable
         if (match > data.Length || !_incoming.Match.Read(data[body..], _incoming.Capacity) || !PowerPacket.Read(data[match..], _incoming)) return;
         var now = Time.realtimeSinceStartupAsDouble;
         _lastMessage = now;
-        if (_group == null || _group.Slot != slot || _group.Assignment != _incoming[slot].Assignment)
+        bool assigned = _group == null || _group.Slot != slot || _group.Assignment != _incoming[slot].Assignment;
+        if (assigned)
         {
             if (_incoming[slot].Assignment == 0 || slot >= ScoreChase.MaxPlayerCount) return;
             _others?.Dispose();
@@ -153,6 +156,7 @@ internal sealed partial class MeadowGuest : IDisposable
         if (!_group.ReceiveFrame(_incoming)) return;
         _clock.Receive(sequence, _incoming.Seconds, now, _link.Ping(0ul));
         _latest.CopyFrom(_incoming);
+        _motion.Confirm(_latest[slot], acknowledged, assigned);
         int count = 0;
         for (int i = 0; i < _latest.Capacity; i++) if (_latest[i].Occupied) count++;
         Count = count;
