@@ -13,4 +13,15 @@ public class TrickRulesTests
         Assert.False(TrickRules.Allowed(PowerUpKind.Gust, TrickSet.Swap));
         Assert.False(TrickRules.Allowed(PowerUpKind.Leaves, TrickSet.None));
     }
+
+    [Fact]
+    public void A_trick_spares_its_caster_and_teammates_unless_team_attack_is_on()
+    {
+        Assert.False(MatchRules.MayAffect(1, 1, 0, 0, true));
+        Assert.False(MatchRules.MayAffect(0, -1, 0, 0, true));
+        Assert.True(MatchRules.MayAffect(0, 1, 0, 0, false));
+        Assert.False(MatchRules.MayAffect(0, 1, 2, 2, false));
+        Assert.True(MatchRules.MayAffect(0, 1, 2, 2, true));
+        Assert.True(MatchRules.MayAffect(0, 1, 1, 2, false));
+    }
 }
