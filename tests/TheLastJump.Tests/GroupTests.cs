@@ -28,10 +28,10 @@ public class GroupTests
         Assert.Contains("| Gast  2/6", Join(guest, code));
         Assert.Contains("| Host  2/6", host.Type("wait 0.1"));
         // The guest walks to the rope on its own prediction; the host counts it there, so the
-        // countdown starts at once for both.
+        // countdown starts as soon as the host comes too.
         guest.WalkTo("Seilmitte");
         host.StartRound();
-        Assert.Contains("| Bereit zum Sprung", guest.Type("wait 0.5"));
+        Assert.Contains("| Bereit zum Sprung", host.Look("wait 0.1"));
     }
 
     [Fact]
