@@ -94,6 +94,8 @@ static class Program
         {
             case "click":
                 var button = Visible().OfType<UnityEngine.UIElements.Button>().FirstOrDefault(b => b.name == word[1]);
+                // "click window-mode ‹": the unnamed button with that text beside the named one.
+                if (word.Length > 2) button = button?.parent.Children().OfType<UnityEngine.UIElements.Button>().FirstOrDefault(b => b.text == word[2]);
                 if (button == null || !button.Click()) Console.WriteLine($"! kein klickbares Element '{word[1]}'");
                 break;
             case "press": Control(word[1], 1f); Run(Frame); Control(word[1], 0f); break;
@@ -144,6 +146,8 @@ static class Program
     // Prints the visible UI Toolkit elements and overlay uGUI texts, only when they changed.
     static void Show()
     {
+        // A load the game started (a scene, or the options menu's as the menu comes back) finishes before the screen is read.
+        for (var waited = Stopwatch.StartNew(); PlayerLoop.Pending && waited.Elapsed.TotalSeconds < 2;) { Thread.Sleep(1); Run(Frame); }
         var lines = new List<string>();
         foreach (var e in Visible())
         {

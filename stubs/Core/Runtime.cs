@@ -21,6 +21,8 @@ namespace UnityEngine
         static readonly MainThreadContext Context = new();
         static double _fixedDone;
         public static event Action BeforeUpdate;
+        /// <summary>Host helper: true while a scene load or an async void method started on the main thread has not finished.</summary>
+        public static bool Pending => Context.Running > 0 || SceneManager.Pending.Count > 0;
 
         /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods of the given assemblies and installs the main-thread context.</summary>
         public static void Start(params Assembly[] assemblies)
@@ -101,6 +103,9 @@ namespace UnityEngine
         sealed class MainThreadContext : SynchronizationContext
         {
             readonly ConcurrentQueue<(SendOrPostCallback, object)> _queue = new();
+            internal int Running;
+            public override void OperationStarted() => Interlocked.Increment(ref Running);
+            public override void OperationCompleted() => Interlocked.Decrement(ref Running);
             public override void Post(SendOrPostCallback d, object state) => _queue.Enqueue((d, state));
             public override void Send(SendOrPostCallback d, object state) => d(state);
             internal void Run()
@@ -256,7 +261,7 @@ namespace UnityEngine.SceneManagement
         static Scene _active;
         static int _handles;
         internal static Scene? Loading;
-        static readonly List<(string, AsyncOperation)> Pending = new();
+        internal static readonly List<(string, AsyncOperation)> Pending = new();
 
         public static void Register(string name, Action build) => Builders[name] = build;
         public static Scene GetActiveScene() => _active;

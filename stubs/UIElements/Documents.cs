@@ -2,7 +2,8 @@
 // The host program loads a layout with VisualTreeAsset.FromFile(path). A UIDocument clones it into rootVisualElement
 // when enabled and runs a layout pass in LateUpdate: each displayed element fills its parent unless a USS/inline width or
 // height (px or %) is given; elements with display: none (and their subtree) get an empty rectangle. Changed rectangles
-// raise GeometryChangedEvent.
+// raise GeometryChangedEvent. Each frame, in Update, a key press of Escape (gamepad east) sends NavigationCancelEvent and
+// an arrow key (d-pad) sends NavigationMoveEvent to the panel's focused element, or to the document's root when none is.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,6 +11,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.UIElements
 {
@@ -17,7 +20,24 @@ namespace UnityEngine.UIElements
     {
         public VisualElement visualTree { get; } = new VisualElement { name = "panel-root" };
         public FocusController focusController { get; } = new FocusController();
+        int _navigated = -1;
         internal Panel() { visualTree.OwnPanel = this; }
+
+        /// <summary>Once a frame: this frame's navigation presses become events for the focused element, else the root.</summary>
+        internal void Navigate(VisualElement root)
+        {
+            if (_navigated == Time.frameCount) return;
+            _navigated = Time.frameCount;
+            var pad = Gamepad.current;
+            bool Pressed(string key, string button) => Keyboard.current?.TryGetChildControl<ButtonControl>(key).wasPressedThisFrame == true
+                || pad?.TryGetChildControl<ButtonControl>(button).wasPressedThisFrame == true;
+            void Send(EventBase e) => (focusController.focusedElement ?? root).SendEvent(e);
+            if (Pressed("escape", "buttonEast")) Send(NavigationCancelEvent.GetPooled());
+            foreach (var (key, button, direction) in new[] {
+                ("leftArrow", "dpad/left", NavigationMoveEvent.Direction.Left), ("rightArrow", "dpad/right", NavigationMoveEvent.Direction.Right),
+                ("upArrow", "dpad/up", NavigationMoveEvent.Direction.Up), ("downArrow", "dpad/down", NavigationMoveEvent.Direction.Down) })
+                if (Pressed(key, button)) Send(NavigationMoveEvent.GetPooled(direction));
+        }
 
         internal void Layout()
         {
@@ -87,6 +107,8 @@ namespace UnityEngine.UIElements
             _root?.parent?.Remove(_root);
             _root = null;
         }
+
+        void Update() => (_root?.panel as Panel)?.Navigate(_root);
 
         void LateUpdate() => (_root?.panel as Panel)?.Layout();
 

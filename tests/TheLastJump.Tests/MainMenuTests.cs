@@ -39,6 +39,14 @@ public class MainMenuTests
     }
 
     [Fact]
+    public void Escape_leaves_the_options_page_and_the_previous_arrow_steps_a_row_back()
+    {
+        using var game = new StartedGame();
+        Assert.Contains("[play] Spielen", game.Type("click options", "press escape"));
+        Assert.Contains("[window-mode] Fenster", game.Type("click options", "click video-tab", "click window-mode ‹"));
+    }
+
+    [Fact]
     public void A_new_display_is_kept_only_when_confirmed()
     {
         using var game = new StartedGame();
