@@ -1,5 +1,9 @@
+using TheLastJump.Bootstrap;
 using TheLastJump.GameModes;
+using TheLastJump.Player;
 using TheLastJump.PowerUps;
+using TheLastJump.Rope;
+using UnityEngine;
 using Xunit;
 
 public class TrickRulesTests
@@ -23,5 +27,23 @@ public class TrickRulesTests
         Assert.False(MatchRules.MayAffect(0, 1, 2, 2, false));
         Assert.True(MatchRules.MayAffect(0, 1, 2, 2, true));
         Assert.True(MatchRules.MayAffect(0, 1, 1, 2, false));
+    }
+
+    [Fact]
+    public void An_aimed_throw_lands_the_way_the_caster_walked()
+    {
+        var body = new GameObject("Courier");
+        body.AddComponent<CharacterController>();
+        var motor = body.AddComponent<PlayerMotor>();
+        var party = new MeadowParty(new ScoreChase(180f, 3f, 6, 30f, false), ScriptableObject.CreateInstance<RoundSettings>(),
+            ScriptableObject.CreateInstance<RopeSettings>(), motor, Courier.Milla, new GameObject("Milla"), new GameObject("Fenn"));
+        var aim = new TrickAiming(new GameObject("Camera").AddComponent<Camera>(), new TrickTuning());
+        foreach (var way in new[] { Vector2.right, Vector2.down })
+        {
+            motor.Simulate(0.02f, new MovementInput(way, false, false, false));
+            Assert.True(aim.Sample(true, false, new PowerStatus(PowerUpKind.Honey, false, 0f, 1), 0,
+                motor.transform.position, party, 6, null, out var target, true));
+            Assert.True(Vector2.Dot(target.Vector.normalized, way) > 0.99f, $"{target.Vector}");
+        }
     }
 }

@@ -38,7 +38,7 @@ namespace TheLastJump.PowerUps
 
         /// <summary>
         /// Runs once per physics step. A press of a kind that needs no aim activates at once; a
-        /// press of an aimed kind starts aiming at that pickup, the preview follows the camera
+        /// press of an aimed kind starts aiming at that pickup, the preview turns with the courier
         /// while the button is held, and release activates when there is a target. Aiming ends
         /// when the held pickup changes.
         /// </summary>
@@ -54,7 +54,8 @@ namespace TheLastJump.PowerUps
                 _aiming = status.PickupId;
             }
             var look = _camera.transform;
-            Vector2 origin = TrickRules.Flat(feet), forward = TrickRules.Flat(look.forward).normalized;
+            Seat(slot, party, guest, out _, out var forward, out int team);
+            Vector2 origin = TrickRules.Flat(feet);
             // Throws land where the camera's centre ray meets the ground; other kinds keep the
             // forward direction, and single-target kinds take the cheapest runner they may affect.
             Vector2 vector = TrickRules.Throw(status.Held)
@@ -63,10 +64,9 @@ namespace TheLastJump.PowerUps
             if (TrickRules.Single(status.Held))
             {
                 float best = float.PositiveInfinity;
-                Seat(slot, party, guest, out _, out int team);
                 for (int i = 0; i < limit; i++)
                 {
-                    if (!Seat(i, party, guest, out var at, out int other) ||
+                    if (!Seat(i, party, guest, out var at, out _, out int other) ||
                         !MatchRules.MayAffect(slot, i, team, other, teamAttack)) continue;
                     float cost = TrickRules.TargetCost(at - origin, forward, _tuning);
                     if (cost < best) { best = cost; chosen = i; }
@@ -82,19 +82,21 @@ namespace TheLastJump.PowerUps
             return fire;
         }
 
-        static bool Seat(int slot, MeadowParty party, MeadowFrame guest, out Vector2 position, out int team)
+        static bool Seat(int slot, MeadowParty party, MeadowFrame guest, out Vector2 position, out Vector2 facing, out int team)
         {
             // The host asks the party, which knows only runners that may compete; a guest reads the
             // playing seats of its latest frame.
-            position = default; team = 0;
+            position = facing = default; team = 0;
             if (guest == null)
             {
                 bool found = party.RunnerAt(slot, out var runner);
                 position = runner.Position; team = runner.Team;
+                if (found) facing = TrickRules.Flat(party[slot].Motor.transform.forward);
                 return found;
             }
             if (slot >= guest.Capacity || !guest[slot].Playing || guest.Match.Out(slot)) return false;
             position = TrickRules.Flat(guest[slot].Motion.Position); team = guest.Match.TeamOf(slot);
+            facing = TrickRules.Flat(Quaternion.Euler(0f, guest[slot].Motion.Yaw, 0f) * Vector3.forward);
             return true;
         }
 
