@@ -36,6 +36,20 @@ public class MeadowTests
     }
 
     [Fact]
+    public void A_race_left_at_auto_points_runs_past_the_first_point_to_the_shown_target()
+    {
+        using var game = Meadow();
+        game.Type("press escape", "click round-rules", "click mode-race", "click round-apply", "press escape");
+        game.StartRound();
+        for (int frame = 0; frame < 300 && !game.Look("wait 0.02").Contains("PUNKTE"); frame++) { }
+        Assert.Contains("| Punkterennen   ·   Ziel 180", game.Look("wait 0.02"));
+        for (int pass = 0; pass < 3; pass++) game.JumpAtRope();
+        var shown = game.Look("wait 0.1");
+        Assert.Matches(new Regex(@"\| [1-9]\d*  PUNKTE"), shown);
+        Assert.DoesNotContain("Ergebnis", shown);
+    }
+
+    [Fact]
     public void The_pause_menu_shows_the_scores_and_leaves_for_the_menu()
     {
         using var game = Meadow();

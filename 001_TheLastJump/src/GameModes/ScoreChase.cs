@@ -54,7 +54,8 @@ namespace TheLastJump.GameModes
 
         public JumpScore Score => _scores[0];
         internal float PaceDuration => Rules.Mode == ContestKind.Chase ? Rules.DurationSeconds : _duration;
-        internal int Target => Rules.Mode == ContestKind.Chase ? 0 : Rules.Target;
+        // Auto (0) becomes a point per second of the round's pace: the race's goal, each thief side's stock.
+        internal int Target => Rules.Mode == ContestKind.Chase ? 0 : Rules.Target > 0 ? Rules.Target : (int)PaceDuration;
         internal int Decision => _contest?.Decision ?? 0;
         public bool CanStart => State == RoundState.Roaming || State == RoundState.Finished;
         /// <summary>Only an online host admits waiting guests, and only between rounds.</summary>
@@ -235,7 +236,7 @@ namespace TheLastJump.GameModes
             InOvertime = false;
             FinishTime = PaceDuration;
             for (int i = 0; i < Capacity; i++) _scores[i] = new JumpScore();
-            _contest = RoundContest.Create(_roster, Rules.Target);
+            _contest = RoundContest.Create(_roster, Target);
             Effects?.StartRound(PaceDuration, Rules.Tricks, Rules.TeamAttack);
             Run(overshoot);
         }
