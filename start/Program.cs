@@ -363,8 +363,10 @@ static class Program
                 ("Action", Label("Action", row.transform)), ("Key", Label("Key", cap.transform))), i);
         }
         var prompt = Node("Prompt", hud, true).AddComponent<CanvasGroup>();
+        var promptCap = Node("Cap", prompt.transform, true);
+        promptCap.AddComponent<Image>();
         var guide = Set(Node("Guide", hud, true).AddComponent<ControlGuide>(), ("_card", card), ("_prompt", prompt), ("_rows", rows),
-            ("_action", Label("Action", prompt.transform)), ("_key", Label("Key", prompt.transform)));
+            ("_action", Label("Action", prompt.transform)), ("_key", Label("Key", promptCap.transform)));
         var board = Node("Standings board");
         board.transform.position = new Vector3(0f, 0f, 6f);
         var meadowHud = Set(Node("Readout", hud, true).AddComponent<MeadowHud>(),
