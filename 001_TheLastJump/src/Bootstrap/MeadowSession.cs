@@ -319,7 +319,7 @@ namespace TheLastJump.Bootstrap
             feedback.Present(in live, _audio, _feedback, SceneFlow.Options.ReducedEffects);
             _cord.Draw(live.Rope);
             bool shown = _hud.PresentGuest(in live, feedback.Slot, feedback.Assignment, _round, menu,
-                Mathf.Abs(_player.transform.position.x) <= _shape.HalfSpan, stats, pad);
+                _party[0].Judge.InReach(_player.transform.position), stats, pad);
             if (!shown) return false;
             var frame = live.Confirmed;
             PresentPowers(frame.Powers, feedback.Slot, menu, pad, 0f);
