@@ -348,8 +348,9 @@ namespace TheLastJump.UI
             _dialog.RemoveFromClassList("hidden");
             var rules = _game.Rules;
             _teamAttack = rules.TeamAttack;
-            // Trick and team-attack controls exist only for an online host. _teamAttack is still
-            // loaded in every case, so Apply keeps the current value.
+            _selectedTricks = rules.Tricks;
+            // Trick and team-attack controls exist only for an online host. _teamAttack and
+            // _selectedTricks are still loaded in every case, so Apply keeps the current values.
             if (_openTricks != null)
             {
                 SelectTricks(rules.Tricks);
