@@ -253,7 +253,7 @@ internal sealed class FieldBindings {
 			if (key == DefaultKeys[i]) continue;
 			var replacement = "<Keyboard>/" + key;
 			// Shift owns two asset bindings, but its action still has one logical row.
-			if (i == 5) {
+			if (i == (int)FieldCommand.Sprint) {
 				Replace(map, "<Keyboard>/leftShift", replacement);
 				// An empty override path leaves the right Shift binding with no control, so only
 				// the chosen key triggers sprint.
