@@ -67,8 +67,8 @@ namespace TheLastJump.Rope
             float x = Mathf.Abs(feet.x);
             if (x > _shape.HalfSpan)
                 return false;
-            float dx = Mathf.Max(0f, _shape.AnchorHeight - _standingTop);
-            float radial = Mathf.Sqrt(dx * dx + feet.z * feet.z);
+            float dy = Mathf.Max(0f, _shape.AnchorHeight - _standingTop);
+            float radial = Mathf.Sqrt(dy * dy + feet.z * feet.z);
             if (radial <= _shape.RadiusAt(x) + _contactRadius)
                 return true;
             // When the cord right at x cannot reach, cord points up to one contact radius closer
@@ -79,11 +79,11 @@ namespace TheLastJump.Rope
             for (int i = 1; i <= 16; i++)
             {
                 float step = start * i / 16f;
-                float height = Mathf.Max(0f, radial - _shape.RadiusAt(x - step));
+                float gap = Mathf.Max(0f, radial - _shape.RadiusAt(x - step));
                 // Each step counts its horizontal offset along x together with the gap between
                 // radial and that point's orbit radius, as a point-to-circle distance within the
                 // contact radius.
-                if (step * step + height * height <= _contactRadiusSquared)
+                if (step * step + gap * gap <= _contactRadiusSquared)
                     return true;
             }
             return false;

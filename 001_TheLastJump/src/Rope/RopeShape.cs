@@ -35,12 +35,12 @@ namespace TheLastJump.Rope
         /// 1.2 m, before each end.
         /// </summary>
         float Reach(float x) {
-            float normalized = Mathf.Clamp(x / HalfSpan, -1f, 1f), left = normalized * normalized;
-            float half = (1f - left) * (1f + .72f * left * (1f + left));
+            float normalized = Mathf.Clamp(x / HalfSpan, -1f, 1f), squared = normalized * normalized;
+            float profile = (1f - squared) * (1f + .72f * squared * (1f + squared));
             float ramp = Mathf.Min(1.2f, HalfSpan), unsupported = HalfSpan - Mathf.Abs(x);
             // E.g. HalfSpan 20 and x = 19.4: 0.6 left of a 1.2 ramp gives SmoothStep 0.5, the
             // polynomial gives 0.0591 × 2.3148 ≈ 0.137, so Reach ≈ 0.068.
-            return unsupported < ramp ? half * Mathf.SmoothStep(0f, 1f, unsupported / ramp) : half;
+            return unsupported < ramp ? profile * Mathf.SmoothStep(0f, 1f, unsupported / ramp) : profile;
         }
 
         /// <summary>
@@ -134,8 +134,8 @@ namespace TheLastJump.Rope
             // Extra angle is counted from now toward clock but for no more than left seconds, and
             // added with the already accumulated extra to the base phase at clock; flex comes from
             // the base pose alone.
-            double extra0 = ExtraAngle(now, Math.Min(clock - now, left), bonus, duration, rope);
-            return new RopePose(pose.Phase + extra + extra0, pose.Flex);
+            double gained = ExtraAngle(now, Math.Min(clock - now, left), bonus, duration, rope);
+            return new RopePose(pose.Phase + extra + gained, pose.Flex);
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace TheLastJump.Rope
             _vertices = new Vector3[vertexCount]; _normals = new Vector3[vertexCount];
             _crossSection = new Vector2[vertexCount];
             _strandNormals = new Vector3[vertexCount];
-            var uv = new Vector2[vertexCount]; var triangles = new int[_segments * Sides * 3 * 6];
+            var uv = new Vector2[vertexCount]; var triangles = new int[_segments * Sides * Strands * 6];
             int indexCount = 0;
             for (int r = 0; r <= _segments; r++) {
                 // z is distance along the span from its start, and spin counts braid twists so
@@ -114,8 +114,8 @@ namespace TheLastJump.Rope
             for (int r = 0; r <= _segments; r++) {
                 // Rings run from -HalfSpan to HalfSpan to match Sample's world x, while Initialize
                 // measured the same rings from 0.
-                float z = Mathf.Lerp(-_shape.HalfSpan, _shape.HalfSpan, r / (float)_segments);
-                _centres[r] = _shape.Sample(z, pose);
+                float x = Mathf.Lerp(-_shape.HalfSpan, _shape.HalfSpan, r / (float)_segments);
+                _centres[r] = _shape.Sample(x, pose);
             }
             for (int r = 0; r <= _segments; r++) {
                 // Central differences give the tangent, one-sided at the two end rings; outward is
