@@ -65,9 +65,9 @@ namespace TheLastJump.Networking
             var slot = SeatOf(sender);
             // Unknown peers (-1) and the host seat (0) cannot send activations.
             if (slot <= 0) return false;
-            if (PowerPacket.TryRequest(message, out var assignment, out var rite))
-                return _assignments[slot] == assignment && _game.Activate(slot, rite);
-            if (TrickPacket.TryRequest(message, out assignment, out rite, out var target, out var aim))
+            if (PowerPacket.TryRequest(message, out var assignment, out var pickup))
+                return _assignments[slot] == assignment && _game.Activate(slot, pickup);
+            if (TrickPacket.TryRequest(message, out assignment, out pickup, out var target, out var aim))
             {
                 if (_assignments[slot] != assignment || _game.Effects is not { } effects) return false;
                 var held = effects.Status(slot).Held;
@@ -83,7 +83,7 @@ namespace TheLastJump.Networking
                         if (_peers[i] != null && _assignments[i] == target) victim = i;
                     if (victim < 0) return false;
                 }
-                return _party.Activate(slot, rite, new TrickAim(aim, victim));
+                return _party.Activate(slot, pickup, new TrickAim(aim, victim));
             }
             return false;
         }

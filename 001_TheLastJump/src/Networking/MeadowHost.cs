@@ -61,7 +61,7 @@ namespace TheLastJump.Networking
         {
             // Packets of exactly 9 or 21 bytes go to Activate; every other length goes to
             // ReceiveInput.
-            if (message.Count == 9 || message.Count == 21)
+            if (message.Count == PowerPacket.RequestLength || message.Count == TrickPacket.RequestLength)
             {
                 _group.Activate(sender, message.AsSpan());
                 return;

@@ -86,7 +86,7 @@ namespace TheLastJump.Networking
                 NetworkTransport = _transport,
                 TickRate = 30,
                 ConnectionApproval = true,
-                ProtocolVersion = 7,
+                ProtocolVersion = GroupInvitation.Protocol,
                 ConnectionData = GroupInvitation.Create(choice, courier),
                 EnableSceneManagement = false,
                 ForceSamePrefabs = false,
@@ -246,10 +246,10 @@ namespace TheLastJump.Networking
                 return -1;
             }
 
-            ulong round = _transport.GetCurrentRtt(peer);
+            ulong rtt = _transport.GetCurrentRtt(peer);
             // An RTT of zero, or one beyond int range, is reported as −1, the same as having no
             // connection.
-            return round <= int.MaxValue && round > 0 ? (int)round : -1;
+            return rtt <= int.MaxValue && rtt > 0 ? (int)rtt : -1;
         }
 
         void Receive(ulong peer, FastBufferReader reader)

@@ -138,7 +138,7 @@ namespace TheLastJump.Networking
             // fraction of 0.4. Yaw blends along the shorter arc, and state always comes from the
             // older frame.
             float fraction = (float)((seconds - before.Seconds) / span);
-            bool airborne = before.State == after.State;
+            bool sameState = before.State == after.State;
             frame = new MotionFrame(
                 seconds,
                 Vector3.Lerp(before.Position, after.Position, fraction),
@@ -146,10 +146,10 @@ namespace TheLastJump.Networking
                 before.State,
                 // Lateral speed across a state edge has no single interpolant,
                 // nor has vertical speed while bridging the actual transition.
-                airborne ? Mathf.Lerp(before.GroundSpeed, after.GroundSpeed, fraction)
-                         : before.GroundSpeed,
-                airborne ? Mathf.Lerp(before.VerticalSpeed, after.VerticalSpeed, fraction)
-                         : before.VerticalSpeed);
+                sameState ? Mathf.Lerp(before.GroundSpeed, after.GroundSpeed, fraction)
+                          : before.GroundSpeed,
+                sameState ? Mathf.Lerp(before.VerticalSpeed, after.VerticalSpeed, fraction)
+                          : before.VerticalSpeed);
             return true;
         }
     }

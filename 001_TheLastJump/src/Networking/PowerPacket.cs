@@ -206,12 +206,12 @@ namespace TheLastJump.Networking
                 return true;
             }
 
-            int castEnd = Header + frame.Capacity * PlayerSize;
+            int playersEnd = Header + frame.Capacity * PlayerSize;
             TrickSet rules = frame.Match.Rules.Tricks;
             // Without trick rules the payload must end exactly after the player entries; with
-            // them, everything past castEnd goes to TrickPacket.Read. Powers are accepted only
+            // them, everything past playersEnd goes to TrickPacket.Read. Powers are accepted only
             // while the round is running.
-            if (data.Length < castEnd || (rules == TrickSet.None && data.Length != castEnd) ||
+            if (data.Length < playersEnd || (rules == TrickSet.None && data.Length != playersEnd) ||
                 data[0] != 1 || frame.State != RoundState.Running) return false;
 
             double extra = BitConverter.Int64BitsToDouble(
@@ -234,10 +234,9 @@ namespace TheLastJump.Networking
                     return false;
             }
 
-            int capacity = frame.Capacity;
             // Decoded players are collected first, so a rejected player entry leaves the snapshot
             // unchanged.
-            Span<PowerStatus> players = new PowerStatus[capacity];
+            Span<PowerStatus> players = new PowerStatus[frame.Capacity];
             bool anyRope = false;
             for (int p = 0; p < players.Length; p++)
             {
@@ -268,7 +267,7 @@ namespace TheLastJump.Networking
             // TrickPacket.Read then refills.
             frame.Powers.Restore(extra, turbo, rate, stations, players);
             return rules == TrickSet.None || TrickPacket.Read(
-                data.Slice(castEnd), frame);
+                data.Slice(playersEnd), frame);
         }
 
         static bool ValidTime(float value) => float.IsFinite(value) && value >= 0f;
@@ -337,15 +336,15 @@ namespace TheLastJump.Networking
                                    confirmed.State == Player.MovementState.Rising);
                 if (planarLead)
                 {
-                    var surface = target - _shown;
-                    float allowedSpeed = Vector3.Dot(surface, lead) > 0f
+                    var gap = target - _shown;
+                    float allowedSpeed = Vector3.Dot(gap, lead) > 0f
                         ? confirmed.GroundSpeed : 0f;
                     // Grounded or rising motion is further capped at ground speed along the lead
                     // (zero when moving against it), plus an exponential share of the remaining
                     // gap with a 0.055 s time constant. For example, with a delta of 0.02 s the 12
                     // m/s cap is 0.24 m; a 0.5 m gap contributes about 0.15 m and a speed of 5 m/s
                     // adds 0.1 m, so the cap stays 0.24 m.
-                    float residual = surface.magnitude * (1f - Mathf.Exp(-delta / 0.055f));
+                    float residual = gap.magnitude * (1f - Mathf.Exp(-delta / 0.055f));
                     maxDistance = Mathf.Min(maxDistance, allowedSpeed * delta + residual);
                 }
                 // A floor of 1 mm keeps the shown position moving even when the caps reach zero.

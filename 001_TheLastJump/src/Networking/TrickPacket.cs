@@ -100,7 +100,7 @@ namespace TheLastJump.Networking
         {
             // The length must match exactly; for example, 2 casts and 8 players need 1 + 32 + 64 =
             // 97 bytes. More than 16 casts are refused.
-            if (data.IsEmpty || data[0] > CastSize ||
+            if (data.IsEmpty || data[0] > TrickState.Limit ||
                 data.Length != 1 + data[0] * CastSize + frame.Capacity * PlayerSize) return false;
             TrickState state = frame.Powers.Tricks;
             int at = 1;
