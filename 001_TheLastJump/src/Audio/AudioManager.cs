@@ -96,14 +96,14 @@ namespace TheLastJump.Audio
             if (gain > 0f) _effects.PlayOneShot(_swing, _volume * 0.1f * gain);
         }
 
-        internal void PresentPowers(PowerSnapshot field, int slot)
+        internal void PresentPowers(PowerSnapshot powers, int slot)
         {
-            var status = field[slot];
-            bool boost = field.TurboLeft > 0;
+            var status = powers[slot];
+            bool boost = powers.TurboLeft > 0;
             // Sounds play only when powers were active on this call and the previous one, so the
             // first active snapshot just records a baseline. The baseline also updates while
             // paused, so changes that happen during a pause stay silent.
-            if (field.Active && _hadPowers && !_paused)
+            if (powers.Active && _hadPowers && !_paused)
             {
                 bool collected = status.PickupId != 0 && status.PickupId != _previous.PickupId;
                 if (collected) _effects.PlayOneShot(_collect, _volume * 0.8f);
@@ -115,7 +115,7 @@ namespace TheLastJump.Audio
             }
             _boosted = boost;
             _previous = status;
-            _hadPowers = field.Active;
+            _hadPowers = powers.Active;
         }
 
         internal void Trick(PowerUpKind kind, bool impact, float distance)

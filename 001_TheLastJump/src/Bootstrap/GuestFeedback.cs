@@ -114,13 +114,13 @@ namespace TheLastJump.Bootstrap
             {
                 var shape = _rope.Shape;
                 // The hit point is the midpoint of the two positions, clamped to the rope's span.
-                var lastX = Mathf.Clamp((_previous.Motion.Position.x + self.Motion.Position.x) * 0.5f,
+                var hitX = Mathf.Clamp((_previous.Motion.Position.x + self.Motion.Position.x) * 0.5f,
                     -shape.HalfSpan, shape.HalfSpan);
                 // The rope is sampled at the midpoint between the confirmed clock and the frame
                 // clock, never below zero.
                 var causal = Math.Max(0.0, (_confirmedClock + frame.Clock) * 0.5);
                 var pose = frame.Powers.PoseAt(frame.Clock, causal, frame.Match.Pace(_round.Duration), _rope);
-                cues.Hit = shape.Sample(lastX, pose);
+                cues.Hit = shape.Sample(hitX, pose);
             }
             else cues.Point = self.Score.SuccessfulJumps == _previous.Score.SuccessfulJumps + 1;
         }

@@ -91,9 +91,9 @@ internal sealed partial class MeadowGuest : IDisposable
     /// Send buffers are reused for every packet, so a tick allocates nothing; their sizes must
     /// match what the packet writers fill.
     /// </summary>
-    readonly byte[] _input = new byte[20];
-    readonly byte[] _powerRequest = new byte[9];
-    readonly byte[] _trickRequest = new byte[21];
+    readonly byte[] _input = new byte[MeadowMessages.InputSize];
+    readonly byte[] _powerRequest = new byte[PowerPacket.RequestLength];
+    readonly byte[] _trickRequest = new byte[TrickPacket.RequestLength];
     /// <summary>
     /// While null, Slot is -1, Frame is null, and SendTick and Present return at once.
     /// </summary>
@@ -193,7 +193,7 @@ internal sealed partial class MeadowGuest : IDisposable
             {
                 // Only single-target tricks with a chosen target carry that runner's assignment;
                 // otherwise the field is 0.
-                var assignment = (uint)(aim.Target >= 0 && TrickRules.Single(power.Held) ? _latest[aim.Target].Assignment : 0);
+                var assignment = aim.Target >= 0 && TrickRules.Single(power.Held) ? _latest[aim.Target].Assignment : 0;
                 TrickPacket.Request(_trickRequest, _group.Assignment, power.PickupId, assignment, aim.Vector);
                 // Requests go to id 0 with the last flag true, while the movement tick below uses
                 // false.

@@ -329,8 +329,8 @@ namespace TheLastJump.Bootstrap
 
         void PresentPowers(PowerSnapshot powers, int slot, bool menu, bool pad, float ahead)
         {
-            for (int kind = 0; kind < 4; kind++)
-                _badges.Present(kind, powers.Offered(kind), Time.time);
+            for (int station = 0; station < PowerUpField.SpawnCount; station++)
+                _badges.Present(station, powers.Offered(station), Time.time);
             // TrickView is created on the first active snapshot and reused after that.
             if (powers.Active && _tricks == null)
                 _tricks = new TrickView(transform, _power, _player, _audio,

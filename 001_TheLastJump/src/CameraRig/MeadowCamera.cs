@@ -117,8 +117,8 @@ namespace TheLastJump.CameraRig
                 _drag = Vector2.zero;
             }
 
-            Vector2 keyboard = _input.PowerHeld ? Vector2.zero : _input.Stick * (.54f * _size);
-            Vector2 target = Vector2.Scale(_drag + keyboard, _sensitivity);
+            Vector2 stick = _input.PowerHeld ? Vector2.zero : _input.Stick * (.54f * _size);
+            Vector2 target = Vector2.Scale(_drag + stick, _sensitivity);
             target = Vector2.ClampMagnitude(target, _size * .72f);
             _pan = Vector2.Lerp(_pan, target, 1f - Mathf.Exp(-11f * dt));
             Frame(_player.RenderPose.position);

@@ -63,16 +63,16 @@ namespace TheLastJump.CameraRig
             {
                 _refresh = false;
                 _lastPosition = view;
-                foreach (SpriteRenderer bead in _flowerSprites)
+                foreach (SpriteRenderer flower in _flowerSprites)
                 {
-                    float distance = Vector3.Distance(bead.transform.position, view);
-                    Color colour = bead.color;
+                    float distance = Vector3.Distance(flower.transform.position, view);
+                    Color colour = flower.color;
                     // Alpha stays 1 up to the detail range and falls to 0 over the next 5 units:
                     // with range 48, distance 50.5 gives 0.5.
                     colour.a = Mathf.Clamp01((_detailRange + 5f - distance) / 5f);
                     // Fully faded flowers are disabled, not just transparent.
-                    bead.enabled = colour.a > 0f;
-                    bead.color = colour;
+                    flower.enabled = colour.a > 0f;
+                    flower.color = colour;
                 }
             }
 
