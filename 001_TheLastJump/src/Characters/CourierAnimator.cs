@@ -204,11 +204,11 @@ namespace TheLastJump.Characters
             // The offset shrinks with speed across four linear bands, from 0.234 at speed 1.6 or
             // below to 0.038 at 20.75 or above. Each clip loop gives two indices: phase 1.3 at
             // speed 5.2 gives floor((1.3 + 0.088) × 2) = 2.
-            float stride = speed < 5.2f ? Mathf.Lerp(.234f, .088f, Mathf.InverseLerp(1.6f, 5.2f, speed)) :
+            float offset = speed < 5.2f ? Mathf.Lerp(.234f, .088f, Mathf.InverseLerp(1.6f, 5.2f, speed)) :
                 speed < 8.3f ? Mathf.Lerp(.088f, .07f, Mathf.InverseLerp(5.2f, 8.3f, speed)) :
                 speed < 13f ? Mathf.Lerp(.07f, .055f, Mathf.InverseLerp(8.3f, 13f, speed)) :
                 Mathf.Lerp(.055f, .038f, Mathf.InverseLerp(13f, 20.75f, speed));
-            return Mathf.FloorToInt((phase + stride) * 2f);
+            return Mathf.FloorToInt((phase + offset) * 2f);
         }
 
         /// <summary>Emits footfalls in animation time, independent of render framing; only local bodies emit them.</summary>
@@ -224,14 +224,14 @@ namespace TheLastJump.Characters
                 _lastFootfall = -1;
                 return;
             }
-            int phase = FootfallIndex(info.normalizedTime,
+            int footfall = FootfallIndex(info.normalizedTime,
                 _animator.GetFloat(Speed));
             // normalizedTime keeps growing across loops, so only a higher index marks a new
             // footfall.
-            if (phase <= _lastFootfall) return;
+            if (footfall <= _lastFootfall) return;
             // The flag passed is whether the index is odd, which alternates on each footfall.
-            if (_lastFootfall >= 0) _audio.Footstep((phase & 1) != 0, _motor.GroundSpeed);
-            _lastFootfall = phase;
+            if (_lastFootfall >= 0) _audio.Footstep((footfall & 1) != 0, _motor.GroundSpeed);
+            _lastFootfall = footfall;
         }
     }
 }

@@ -116,9 +116,9 @@ namespace TheLastJump.Characters
 
             // Two lives and a clock that never stops, so the other branch is neither
             // repeated nor synchronised and a held stance still moves a little.
-            var used = time + (_reply ? 1.73f : 0);
-            var breath = Mathf.Sin(used * (_reply ? 1.67f : 1.51f));
-            var afterthought = Mathf.Sin(used * 0.93f) + 0.28f * Mathf.Sin(used * 1.88f);
+            var clock = time + (_reply ? 1.73f : 0);
+            var breath = Mathf.Sin(clock * (_reply ? 1.67f : 1.51f));
+            var afterthought = Mathf.Sin(clock * 0.93f) + 0.28f * Mathf.Sin(clock * 1.88f);
 
             // Face and ear phrases only run in their own windows.
             var cover = countAge - (_reply ? 0.59f : 0.16f);
@@ -170,7 +170,7 @@ namespace TheLastJump.Characters
 
             // Exact shape is what sells the hop; rate is how fast they answer it.
             var answer = Mathf.Clamp((Sway - sway) * 2.2f + (Lift - rise) * 0.68f, -1, 1);
-            var twitch = 0.12f * Mathf.Sin(used * 2.83f) + 0.06f * afterthought;
+            var twitch = 0.12f * Mathf.Sin(clock * 2.83f) + 0.06f * afterthought;
             // The second keeper reacts to the size of the lag in either direction; the first
             // reacts to its signed direction.
             var reach = _reply ? 0.27f + 0.52f * Mathf.Abs(answer) + 0.16f * across : 0.16f + 0.71f * answer;
@@ -187,7 +187,7 @@ namespace TheLastJump.Characters
                 * (1 - Concern);
 
             // The visitor is ignored during the count; the running round adds its own pull.
-            var target = counting ? Vector2.zero : LookAt(visitor, used, _attention);
+            var target = counting ? Vector2.zero : LookAt(visitor, clock, _attention);
             // Only a running round leans the eyes with the swing. In Countdown both these terms
             // and the target are zero.
             var shared = state == RoundState.Running ? across : 0;
@@ -215,11 +215,11 @@ namespace TheLastJump.Characters
             var recoil = (Lift - rise) * 8f - 4.5f * nod;
             // The ears mirror each other. The right ear's flick runs 2.9 s behind the left, so
             // they don't flick together.
-            LeftEar = -carry + recoil - Flick(used) - 3.3f * Sway;
-            RightEar = carry - recoil + Flick(used + 2.9f) - 3.3f * Sway;
+            LeftEar = -carry + recoil - Flick(clock) - 3.3f * Sway;
+            RightEar = carry - recoil + Flick(clock + 2.9f) - 3.3f * Sway;
 
             // A regular idle blink, plus blinks at the count, a worry and the finish.
-            var aloneAge = Mathf.Repeat(used + 0.28f * Mathf.Sin(0.9f * used), 4.13f) - 2.6f;
+            var aloneAge = Mathf.Repeat(clock + 0.28f * Mathf.Sin(0.9f * clock), 4.13f) - 2.6f;
             var watching = counting ? Close(cover - 0.08f) : Close(_worry - 0.07f);
             var close = Mathf.Max(Close(aloneAge), Mathf.Max(Close(_finish - 0.37f), watching));
             // At rest the lid sits at 0.12 × Smile, so smiling narrows the eyes; close = 1 shuts

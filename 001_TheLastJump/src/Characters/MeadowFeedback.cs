@@ -169,8 +169,8 @@ namespace TheLastJump.Characters
         {
             // Rows fan the leaves out at about −0.77, 0 and +0.77 radians around the side
             // direction.
-            var salt = (row - 1) * .77f + .16f * Mathf.Sin(phase);
-            var across = new Vector3(sign * Mathf.Cos(salt), 0, Mathf.Sin(salt));
+            var angle = (row - 1) * .77f + .16f * Mathf.Sin(phase);
+            var across = new Vector3(sign * Mathf.Cos(angle), 0, Mathf.Sin(angle));
             var spread = .22f + (.65f + .105f * Mathf.Sin(phase)) * t * (1.42f - .42f * t);
             // Height 4.905·L²·t(1 − t) follows a body thrown up under 9.81 gravity that lands as
             // the leaf's life L ends. For L = 0.425 it peaks at t = 0.5, about 0.25 above the

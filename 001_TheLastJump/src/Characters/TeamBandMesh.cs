@@ -74,11 +74,11 @@ namespace TheLastJump.Characters
 
         internal static Mesh Build(int index, string name)
         {
-            var mesh = new TeamBandMesh(index);
-            mesh.Loop(); mesh.Tail(-1); mesh.Tail(1); mesh.Clasp();
-            if (index == 0) mesh.Sun(); else if (index == 1) mesh.Leaf(); else mesh.Star();
+            var builder = new TeamBandMesh(index);
+            builder.Loop(); builder.Tail(-1); builder.Tail(1); builder.Clasp();
+            if (index == 0) builder.Sun(); else if (index == 1) builder.Leaf(); else builder.Star();
             var part = new Mesh { name = name };
-            part.SetVertices(mesh._points); part.SetUVs(0, mesh._uv); part.SetTriangles(mesh._indices, 0);
+            part.SetVertices(builder._points); part.SetUVs(0, builder._uv); part.SetTriangles(builder._indices, 0);
             // Normals and tangents are computed after the triangles are set. UploadMeshData(true)
             // drops the CPU data, so the returned mesh cannot be edited or read afterwards.
             part.RecalculateNormals(); part.RecalculateTangents(); part.UploadMeshData(true);

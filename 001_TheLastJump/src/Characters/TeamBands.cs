@@ -101,11 +101,11 @@ namespace TheLastJump.Characters
                     station.localScale = Vector3.one * 0.47f;
                 }
                 if (!station.gameObject.activeSelf) station.gameObject.SetActive(true);
-                var base2 = Station(team + 1);
+                var ground = Station(team + 1);
                 // With reduced effects the phase stays at 0, so the badge rests at height 0.92
                 // with no sway.
                 var phase = reducedEffects ? 0f : time * 2.2f + team * 1.8f;
-                var origin = new Vector3(base2.x, 0.92f + 0.055f * Mathf.Sin(phase), base2.y);
+                var origin = new Vector3(ground.x, 0.92f + 0.055f * Mathf.Sin(phase), ground.y);
                 // The flattened camera-to-badge direction becomes the badge's forward. The emblem
                 // is modelled on −Z, so it faces the camera.
                 var toward = origin - _camera.position;
@@ -188,13 +188,13 @@ namespace TheLastJump.Characters
                 _cloth.SetTexture("_BaseMap", _palette);
                 _cloth.SetFloat("_Smoothness", 0.26f);
             }
-            var object2 = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
-            object2.transform.SetParent(parent, false);
-            var renderer = object2.GetComponent<MeshRenderer>();
+            var gameObject = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
+            gameObject.transform.SetParent(parent, false);
+            var renderer = gameObject.GetComponent<MeshRenderer>();
             renderer.sharedMaterial = _cloth;
             // Bands on arms do not cast shadows, while station badges do.
             if (!station) renderer.shadowCastingMode = ShadowCastingMode.Off;
-            return object2.GetComponent<MeshFilter>();
+            return gameObject.GetComponent<MeshFilter>();
         }
 
         public void Dispose()
