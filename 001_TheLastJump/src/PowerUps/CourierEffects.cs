@@ -34,7 +34,7 @@ namespace TheLastJump.PowerUps
         struct Trail
         {
             internal Vector3 Feet;
-            internal int Sigils;
+            internal int Medals;
         }
 
         internal CourierEffects(TrickBrush brush, TrickScenery props, Transform camera, bool reduced)
@@ -60,25 +60,25 @@ namespace TheLastJump.PowerUps
             // Each slot's animation is offset by 0.91 so neighbours do not move in step; reduced
             // mode pins the phase to 0, freezing bobbing, orbits, sparks and wobble.
             float phase = _reduced ? 0f : clock + slot * .91f;
-            // Sigils is rebuilt from zero on every Show, so Cast raises its emblem only while a
+            // Medals is rebuilt from zero on every Show, so Cast raises its emblem only while a
             // medal is actually shown.
-            trail.Sigils = 0;
+            trail.Medals = 0;
 
             if (status.Shield) Bubble(feet + Vector3.up * .94f, phase);
 
             trail.Feet = feet;
             // With turbo and double points both active the two medals shift 0.43 m left and right
             // along the camera's right axis; a single medal stays centred.
-            bool boosting = status.BoostingRope && status.DoubleLeft > 0f;
+            bool paired = status.BoostingRope && status.DoubleLeft > 0f;
             if (status.BoostingRope)
             {
-                Medal(PowerUpKind.Turbo, feet, boosting ? -.43f : 0f, Flame, phase);
+                Medal(PowerUpKind.Turbo, feet, paired ? -.43f : 0f, Flame, phase);
                 Sparks(feet, phase);
-                trail.Sigils++;
+                trail.Medals++;
             }
             if (status.DoubleLeft > 0f)
             {
-                Medal(PowerUpKind.DoublePoints, feet, boosting ? .43f : 0f, HoneyGold, phase);
+                Medal(PowerUpKind.DoublePoints, feet, paired ? .43f : 0f, HoneyGold, phase);
                 // Stars are spaced π/3 apart, so six close the circle and reduced mode's two sit
                 // 60° apart; they alternate gold and white.
                 int stars = _reduced ? 2 : 6;
@@ -90,7 +90,7 @@ namespace TheLastJump.PowerUps
                     float size = .074f + .055f * Mathf.Abs(Mathf.Cos(2f * orbit));
                     _props.Star(point, size, i % 2 == 0 ? HoneyGold : Color.white);
                 }
-                trail.Sigils++;
+                trail.Medals++;
             }
         }
 
@@ -107,7 +107,7 @@ namespace TheLastJump.PowerUps
             float alpha = _reduced ? 1f : Mathf.SmoothStep(0f, 1f, Mathf.Min(progress * 9f, (1f - progress) * 5f));
             // Medals sit near 2.38 m, so the emblem starts 3 m above the feet when a medal was
             // drawn and 2.33 m otherwise, drifting up 0.18 m over its life unless reduced.
-            float rise = (trail.Sigils > 0 ? 3f : 2.33f) + (_reduced ? 0f : .18f * progress);
+            float rise = (trail.Medals > 0 ? 3f : 2.33f) + (_reduced ? 0f : .18f * progress);
             var point = trail.Feet + Vector3.up * rise;
             _props.Emblem(cast.Kind, point, 1.24f * alpha);
             if (_reduced) return;
@@ -144,11 +144,11 @@ namespace TheLastJump.PowerUps
             // Shell draws the band of the sphere between two polar angles measured from the point
             // facing the camera, as 48 quads around the view axis, passing both colours to each
             // quad.
-            void Shell(float fromCos, float toCos, Color inside, Color outside)
+            void Shell(float fromAngle, float toAngle, Color inside, Color outside)
             {
-                var a = centre + front * (1.12f * Mathf.Cos(fromCos));
-                var b = centre + front * (1.12f * Mathf.Cos(toCos));
-                float fromRadius = 1.12f * Mathf.Sin(fromCos), toRadius = 1.12f * Mathf.Sin(toCos);
+                var a = centre + front * (1.12f * Mathf.Cos(fromAngle));
+                var b = centre + front * (1.12f * Mathf.Cos(toAngle));
+                float fromRadius = 1.12f * Mathf.Sin(fromAngle), toRadius = 1.12f * Mathf.Sin(toAngle);
                 var aRight = right;
                 for (int i = 1; i <= 48; i++)
                 {
@@ -254,7 +254,7 @@ namespace TheLastJump.PowerUps
             PowerUpKind.Shield => !Shield,
             PowerUpKind.Turbo => turboLeft == 0f,
             PowerUpKind.DoublePoints => DoubleLeft == 0f,
-            _ => Held >= PowerUpKind.Whirlwind && (byte)Held <= 11,
+            _ => Held >= PowerUpKind.Whirlwind && Held <= PowerUpKind.Leaves,
         };
     }
 }

@@ -52,7 +52,7 @@ namespace TheLastJump.PowerUps
             if (settings == null) throw new ArgumentNullException(nameof(settings));
             // `TryCollect` loops over exactly four stations, which also matches the field's
             // `SpawnCount`.
-            if (settings.Stations == null || settings.Stations.Length != 4 ||
+            if (settings.Stations == null || settings.Stations.Length != PowerUpField.SpawnCount ||
                 !float.IsFinite(settings.PickupRadius) || settings.PickupRadius <= 0)
             {
                 throw new ArgumentException(
@@ -61,7 +61,7 @@ namespace TheLastJump.PowerUps
             // The percent limits repeat the 1..100 range declared on the settings field.
             if (!float.IsFinite(settings.TurboSeconds) || settings.TurboSeconds <= 0 ||
                 !float.IsFinite(settings.DoubleSeconds) || settings.DoubleSeconds <= 0 ||
-                settings.TurboPercent < 1 || settings.TurboPercent > 100)
+                settings.TurboPercent < 1 || settings.TurboPercent > PowerUpSettings.MaxTurboPercent)
             {
                 throw new ArgumentException(
                     "Invalid power-up duration or speed change.", nameof(settings));
@@ -152,12 +152,12 @@ namespace TheLastJump.PowerUps
             var point = new Vector2(feet.x, feet.z);
             // Comparing squared distances avoids a square root. A radius of 0.95 gives a limit of
             // 0.9025.
-            float radius = _settings.PickupRadius * _settings.PickupRadius;
-            for (int i = 0; i < 4; i++)
+            float limit = _settings.PickupRadius * _settings.PickupRadius;
+            for (int i = 0; i < PowerUpField.SpawnCount; i++)
             {
                 // Stations are tried in order 0 to 3. An empty station in range fails
                 // `TryCollect`, so the loop goes on to the next one.
-                if ((point - _settings.Stations[i]).sqrMagnitude <= radius &&
+                if ((point - _settings.Stations[i]).sqrMagnitude <= limit &&
                     _field.TryCollect(slot, i))
                 {
                     return true;

@@ -35,7 +35,7 @@ namespace TheLastJump.PowerUps
 
         public void Present(int index, PowerUpKind offered, float seconds)
         {
-            var mesh = _stands[index];
+            var stand = _stands[index];
             if (_shown[index] != offered)
             {
                 _shown[index] = offered;
@@ -44,11 +44,11 @@ namespace TheLastJump.PowerUps
                     var model = _settings.Model(offered);
                     // The model must carry a `MeshFilter` and a `MeshRenderer`; their shared mesh
                     // and material are reused, not copied.
-                    mesh.sharedMesh = model.GetComponent<MeshFilter>().sharedMesh;
-                    mesh.GetComponent<MeshRenderer>().sharedMaterial =
+                    stand.sharedMesh = model.GetComponent<MeshFilter>().sharedMesh;
+                    stand.GetComponent<MeshRenderer>().sharedMaterial =
                         model.GetComponent<MeshRenderer>().sharedMaterial;
                 }
-                mesh.gameObject.SetActive(offered != PowerUpKind.None);
+                stand.gameObject.SetActive(offered != PowerUpKind.None);
             }
             if (offered == PowerUpKind.None) return;
             // The per-station offset of 1.6 radians keeps neighbouring badges from bobbing in
@@ -63,9 +63,9 @@ namespace TheLastJump.PowerUps
 
             // Badge is turned along the camera's line of sight with a small swing.
             var back = Quaternion.LookRotation(facing, Vector3.up);
-            var float_ = Quaternion.Euler(
+            var swing = Quaternion.Euler(
                 0, 15 * Mathf.Sin(bob * 0.58f), 5 * Mathf.Sin(bob * 0.81f));
-            mesh.transform.SetPositionAndRotation(at, back * float_);
+            stand.transform.SetPositionAndRotation(at, back * swing);
         }
     }
 }

@@ -109,8 +109,8 @@ namespace TheLastJump.PowerUps
             // When the ray hits nothing, its crossing with the horizontal plane at feet height is
             // used instead.
             float distance = Physics.Raycast(
-                ray, out var gesture, 100, Ground, QueryTriggerInteraction.Ignore)
-                ? gesture.distance
+                ray, out var hit, 100, Ground, QueryTriggerInteraction.Ignore)
+                ? hit.distance
                 : (feet.y - ray.origin.y) / ray.direction.y;
             var ground = TrickRules.Flat(ray.GetPoint(distance) - feet);
             // Only the forward part of the hit counts. Points behind the player clamp to 0, and

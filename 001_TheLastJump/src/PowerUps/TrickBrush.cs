@@ -83,14 +83,14 @@ namespace TheLastJump.PowerUps
         /// </summary>
         internal Vector3 Floor(Vector2 point, float lift = 0.062f)
         {
-            int battenX = Mathf.FloorToInt(point.x);
-            int battenZ = Mathf.FloorToInt(point.y);
+            int cellX = Mathf.FloorToInt(point.x);
+            int cellZ = Mathf.FloorToInt(point.y);
             float low = Mathf.Lerp(
-                Corner(battenX, battenZ), Corner(battenX + 1, battenZ), point.x - battenX);
+                Corner(cellX, cellZ), Corner(cellX + 1, cellZ), point.x - cellX);
             float high = Mathf.Lerp(
-                Corner(battenX, battenZ + 1), Corner(battenX + 1, battenZ + 1),
-                point.x - battenX);
-            float height = Mathf.Lerp(low, high, point.y - battenZ);
+                Corner(cellX, cellZ + 1), Corner(cellX + 1, cellZ + 1),
+                point.x - cellX);
+            float height = Mathf.Lerp(low, high, point.y - cellZ);
             return TrickRules.World(point, height + lift);
         }
 

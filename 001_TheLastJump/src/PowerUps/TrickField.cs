@@ -120,7 +120,7 @@ namespace TheLastJump.PowerUps
                     {
                         // The tested window is clamped to the active phase, from its start to the
                         // end of the trick's duration.
-                        float lane = Mathf.Max(0f, before);
+                        float start = Mathf.Max(0f, before);
                         float end = Mathf.Min(duration, after);
                         Vector2 previous = runner.Previous;
                         Vector2 position = runner.Position;
@@ -128,13 +128,13 @@ namespace TheLastJump.PowerUps
                         {
                             // For the moving Apple and Thunder, the runner's path is cut down to
                             // the part of the tick inside that window; with delta 0.1, before
-                            // -0.04 and after 0.06, lane is 0, so previous lies 40% of the way
+                            // -0.04 and after 0.06, start is 0, so previous lies 40% of the way
                             // along and position at the full end.
-                            previous = Vector2.Lerp(runner.Previous, runner.Position, (lane - before) / delta);
+                            previous = Vector2.Lerp(runner.Previous, runner.Position, (start - before) / delta);
                             position = Vector2.Lerp(runner.Previous, runner.Position, (end - before) / delta);
                         }
                         TrickRunner segment = new TrickRunner(position, previous, runner.State, runner.Team);
-                        if (Touches(arena, ref cast, slot, segment, lane, end)) cast.HitMask |= 1 << slot;
+                        if (Touches(arena, ref cast, slot, segment, start, end)) cast.HitMask |= 1 << slot;
                     }
                 }
             }
@@ -212,20 +212,20 @@ namespace TheLastJump.PowerUps
             Vector2 velocity = cast.Vector * _tuning.AppleSpeed;
             // Both points are the runner relative to the apple's centre at the start and end of
             // the window, so the apple is treated as still and the runner as moving.
-            Vector2 firstStart = runner.Previous - cast.Origin - velocity * before;
+            Vector2 first = runner.Previous - cast.Origin - velocity * before;
             Vector2 second = runner.Position - cast.Origin - velocity * time;
-            Vector2 direction = second - firstStart;
+            Vector2 direction = second - first;
             // A zero-length relative path uses its end point; otherwise the parameter of the
             // closest point is clamped to the segment.
             float closest = direction.sqrMagnitude <= 0.000001f
-                ? 1f : Mathf.Clamp01(-Vector2.Dot(firstStart, direction) / direction.sqrMagnitude);
-            Vector2 gap = firstStart + direction * closest;
-            float chest = Mathf.Max(0f, gap.magnitude - TrickRules.PlayerRadius);
+                ? 1f : Mathf.Clamp01(-Vector2.Dot(first, direction) / direction.sqrMagnitude);
+            Vector2 gap = first + direction * closest;
+            float horizontal = Mathf.Max(0f, gap.magnitude - TrickRules.PlayerRadius);
             // Height above the apple's radius adds a vertical gap; with a gap of 0.8 the
             // horizontal term is 0.48, so a grounded runner is hit if AppleRadius is at least
             // 0.48.
             float vertical = Mathf.Max(0f, feet - _tuning.AppleRadius);
-            return chest * chest + vertical * vertical <= _tuning.AppleRadius * _tuning.AppleRadius;
+            return horizontal * horizontal + vertical * vertical <= _tuning.AppleRadius * _tuning.AppleRadius;
         }
     }
 }

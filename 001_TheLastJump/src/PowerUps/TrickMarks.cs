@@ -58,9 +58,9 @@ namespace TheLastJump.PowerUps
                     // point away from each other, left and right.
                     for (int side = -1; side <= 1; side += 2)
                     {
-                        Vector2 head = splat + side * new Vector2(-0.81f, 0.29f);
+                        Vector2 tail = splat + side * new Vector2(-0.81f, 0.29f);
                         Vector2 tip = splat + side * new Vector2(0.81f, 0.29f);
-                        _brush.Strip(head, tip, 0.095f, edge);
+                        _brush.Strip(tail, tip, 0.095f, edge);
                         _brush.Arrow(tip, Vector2.right * side, 0.39f, edge);
                     }
                     break;
@@ -79,12 +79,12 @@ namespace TheLastJump.PowerUps
                         _brush.Arrow(cast.Origin + outward * (_tuning.ThunderRange - 0.25f),
                                      outward, 0.41f, edge);
                     }
-                    for (int cap = 0; cap < 3; cap++)
+                    for (int ring = 0; ring < 3; ring++)
                     {
                         // Three inner rings at 1.4, 2.02 and 2.64 creep outward by up to 0.4 as
                         // the warning fills, fading from 0.84 to 0.52 alpha.
-                        float radius = 1.4f + 0.62f * cap + 0.4f * progress;
-                        _brush.Ring(cast.Origin, radius, 0.055f, TrickBrush.Alpha(colour, 0.84f - 0.16f * cap));
+                        float radius = 1.4f + 0.62f * ring + 0.4f * progress;
+                        _brush.Ring(cast.Origin, radius, 0.055f, TrickBrush.Alpha(colour, 0.84f - 0.16f * ring));
                     }
                     break;
                 case PowerUpKind.Apple:
@@ -127,7 +127,7 @@ namespace TheLastJump.PowerUps
             Vector2 end = cast.Origin + cast.Vector * _tuning.AppleRange;
             // The lane is widened by 0.32, the same value as TrickRules.PlayerRadius, so it covers
             // every point where a grounded runner's centre can be struck.
-            float half = _tuning.AppleRadius + 0.32f;
+            float half = _tuning.AppleRadius + TrickRules.PlayerRadius;
             Vector2 side = TrickRules.Right(cast.Vector);
             // The wash is stronger for the static warning than for the lane while the apple rolls.
             Color wash = TrickBrush.Alpha(colour, travelled == 0f ? 0.38f : 0.22f);

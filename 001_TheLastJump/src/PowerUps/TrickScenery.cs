@@ -95,14 +95,14 @@ namespace TheLastJump.PowerUps
                 // Each of the six leaves starts 0.11 later than the one before: with progress 0.5
                 // during the warning, leaf 0 is 0.65 of the way through its fall and leaf 5 is
                 // 0.1. After activation the extra 1.7 per second finishes the rest.
-                float delay = progress * 1.3f - .11f * j + Mathf.Max(0, active) * 1.7f;
-                if (delay <= 0 || delay >= 1) continue;
-                float angle = j * 2.4f + delay * 1.3f + index;
-                // A leaf drops from 3.8 m to the ground as delay goes from 0 to 1, circling at a
+                float fall = progress * 1.3f - .11f * j + Mathf.Max(0, active) * 1.7f;
+                if (fall <= 0 || fall >= 1) continue;
+                float angle = j * 2.4f + fall * 1.3f + index;
+                // A leaf drops from 3.8 m to the ground as fall goes from 0 to 1, circling at a
                 // radius of 0.5 + 0.12·j.
-                Vector3 p = ground + TrickRules.World(TrickBrush.Unit(angle) * (.5f + .12f * j), 3.8f * (1 - delay));
+                Vector3 p = ground + TrickRules.World(TrickBrush.Unit(angle) * (.5f + .12f * j), 3.8f * (1 - fall));
                 // Scale ramps up over the first sixth of the fall, then holds at 1.55.
-                Place(_settings.AutumnLeaf, p, Quaternion.Euler(delay * 280, angle * 57, 55 * Mathf.Sin(delay * 8 + j)), 1.55f * Mathf.Min(1, delay * 6));
+                Place(_settings.AutumnLeaf, p, Quaternion.Euler(fall * 280, angle * 57, 55 * Mathf.Sin(fall * 8 + j)), 1.55f * Mathf.Min(1, fall * 6));
             }
         }
         internal void Whirlwind(Vector2 centre, float t)
@@ -149,11 +149,11 @@ namespace TheLastJump.PowerUps
                 float p = Mathf.Repeat(age * 1.75f + i * .24f, 1);
                 // Streaks alternate sides by 0.44 m, sit lower by index, and slide from 0.27 m
                 // behind the cloud to 1.58 m ahead of it over a cycle.
-                Vector3 left = centre + ahead * (1.85f * p - .27f) - Vector3.up * (.44f + .22f * i) + TrickRules.World(TrickRules.Right(direction) * ((i % 2 == 0 ? 1 : -1) * .44f), 0);
-                Vector3 right = left + ahead * .56f;
+                Vector3 rear = centre + ahead * (1.85f * p - .27f) - Vector3.up * (.44f + .22f * i) + TrickRules.World(TrickRules.Right(direction) * ((i % 2 == 0 ? 1 : -1) * .44f), 0);
+                Vector3 front = rear + ahead * .56f;
                 // A streak is opaque ice at its rear edge and fully transparent at its front, and
                 // it fades in and out with sin(p·π).
-                _brush.Quad(left, left + Vector3.up * .05f, right + Vector3.up * .023f, right, TrickBrush.Alpha(Ice, .7f * Mathf.Sin(p * Mathf.PI)), TrickBrush.Alpha(Color.white, 0));
+                _brush.Quad(rear, rear + Vector3.up * .05f, front + Vector3.up * .023f, front, TrickBrush.Alpha(Ice, .7f * Mathf.Sin(p * Mathf.PI)), TrickBrush.Alpha(Color.white, 0));
             }
         }
         internal void Sparkles(Vector3 feet, float age, float intensity)
@@ -189,11 +189,11 @@ namespace TheLastJump.PowerUps
             {
                 // side mirrors the arrow: for +1 the head points toward camera right and for −1
                 // toward the left, with the shaft running back toward the centre.
-                Vector3 anchor = o + side * (up * .13f + right * wobble), top = anchor + side * right * .46f, lower = anchor - side * right * .35f, bottom = top - side * right * .23f;
+                Vector3 anchor = o + side * (up * .13f + right * wobble), tip = anchor + side * right * .46f, tail = anchor - side * right * .35f, neck = tip - side * right * .23f;
                 Color c = side > 0 ? Violet : (active ? Color.white : Gold);
-                _brush.Quad(lower - up * .047f, lower + up * .047f, bottom + up * .047f, bottom - up * .047f, c, c);
-                // Passing top twice collapses this quad into the arrowhead triangle.
-                _brush.Quad(bottom - up * .15f, bottom + up * .15f, top, top, c, c);
+                _brush.Quad(tail - up * .047f, tail + up * .047f, neck + up * .047f, neck - up * .047f, c, c);
+                // Passing tip twice collapses this quad into the arrowhead triangle.
+                _brush.Quad(neck - up * .15f, neck + up * .15f, tip, tip, c, c);
             }
         }
         /// <summary>

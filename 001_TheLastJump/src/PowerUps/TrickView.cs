@@ -45,7 +45,7 @@ namespace TheLastJump.PowerUps
                     Transform foot = motor ? motor.transform : viewer?.Remote(i); _feet[i] = foot;
                     if (!foot) { _couriers.Forget(i); continue; }
                     Pose pose = motor ? motor.RenderPose : new Pose(foot.position, foot.rotation);
-                    PowerStatus held = powers[i]; _couriers.Show(i, pose, held, Time.time);
+                    _couriers.Show(i, pose, powers[i], Time.time);
                     if (powers.Tricks.Players[i].Reversed > 0) _props.Opposite(pose.position, Time.time, true);
                 }
                 // The preview shows only when the aimed trick matches the power the local player
