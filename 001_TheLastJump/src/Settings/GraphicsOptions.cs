@@ -18,9 +18,9 @@ namespace TheLastJump.Settings
         /// Besides the ranges, the stored preset must agree with the details, so Custom with all
         /// values at High is invalid.
         /// </summary>
-        public bool IsValid => Shadows is >= 0 and <= 2 && Textures is >= 0 and <= 2
-            && AntiAliasing is >= 0 and <= 2 && Effects is >= 0 and <= 3
-            && Distance is >= 0 and <= 3 && Preset == MatchingPreset();
+        public bool IsValid => Shadows is >= Low and <= High && Textures is >= Low and <= High
+            && AntiAliasing is >= Low and <= High && Effects is >= Low and <= Ultra
+            && Distance is >= Low and <= Ultra && Preset == MatchingPreset();
 
         public void SetPreset(int preset)
         {

@@ -342,11 +342,11 @@ namespace TheLastJump.Settings
         public bool InvertY;
         public bool ShowControls = true;
         public bool ReducedEffects;
-        public int Shadows = 2;
-        public int Textures = 2;
-        public int AntiAliasing = 2;
-        public int VisualEffects = 2;
-        public int Distance = 2;
+        public int Shadows = GraphicsOptions.High;
+        public int Textures = GraphicsOptions.High;
+        public int AntiAliasing = GraphicsOptions.High;
+        public int VisualEffects = GraphicsOptions.High;
+        public int Distance = GraphicsOptions.High;
         public int ScreenMode;
         public int Width;
         public int Height;

@@ -121,9 +121,9 @@ namespace TheLastJump.UI
             _cardScale = _rows[0].Key.canvas.scaleFactor;
             // The talk row is listed only for a player who is neither a guest nor in admitting
             // mode.
-            bool admitted = !guest && !_admitting;
+            bool canTalk = !guest && !_admitting;
             // Paused shows 10 rows, or 9 without the talk row; otherwise 6.
-            int shown = paused ? (admitted ? 10 : 9) : 6;
+            int shown = paused ? (canTalk ? 10 : 9) : 6;
             // SetMovement runs first so _extraHeight is current before the height is set: 10 rows
             // with no extra gives 77 + 440 = 517.
             SetMovement(pad);
@@ -136,10 +136,10 @@ namespace TheLastJump.UI
             SetRow(4, "Zoomen", pad ? "Steuerkreuz" : "Mausrad");
             if (paused)
             {
-                // The paused rows fill indices 5 to 9 when admitted and 5 to 8 otherwise, matching
+                // The paused rows fill indices 5 to 9 when canTalk and 5 to 8 otherwise, matching
                 // the row counts chosen above.
                 int index = 5;
-                if (admitted) SetRow(index++, "Bär ansprechen", _bindings.Label(FieldCommand.StartRound, pad));
+                if (canTalk) SetRow(index++, "Bär ansprechen", _bindings.Label(FieldCommand.StartRound, pad));
                 SetRow(index++, "Rangliste", _bindings.Label(FieldCommand.Stats, pad));
                 SetRow(index++, "Weiterspielen", pad ? "Start" : "Esc");
                 SetRow(index++, "Hauptmenü", _bindings.Label(FieldCommand.ReturnToMenu, pad));

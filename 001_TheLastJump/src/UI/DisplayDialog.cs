@@ -42,7 +42,7 @@ namespace TheLastJump.UI
         public void Open(DisplayChoice choice)
         {
             double now = Time.realtimeSinceStartupAsDouble;
-            if (!_screen.TryBegin(choice, now, 12d, out string message))
+            if (!_screen.TryBegin(choice, now, DisplayPreview.TimeoutSeconds, out string message))
             {
                 _finish(false, message);
                 return;

@@ -195,8 +195,7 @@ namespace TheLastJump.UI
         public void Present(ScoreChase game, bool paused, bool near, bool inside, bool stats,
             bool pad, bool control)
         {
-            var round = new RoundReadout(game);
-            Present(round, paused, near, inside, stats, pad, control);
+            Present(new RoundReadout(game), paused, near, inside, stats, pad, control);
         }
 
         /// <summary>
@@ -208,8 +207,7 @@ namespace TheLastJump.UI
         {
             Standings(game, party, _menuScores || stats && !paused);
             var local = party[0];
-            var round = new RoundReadout(game, party);
-            Present(round, paused, party.AtMeetingPoint(0), inside, stats, pad,
+            Present(new RoundReadout(game, party), paused, party.AtMeetingPoint(0), inside, stats, pad,
                 local.Motor.InControl, visit);
         }
 
@@ -264,10 +262,9 @@ namespace TheLastJump.UI
             var motion = frame[slot].Motion;
             bool grounded = motion.State == Player.MovementState.Grounded;
             Standings(frame, slot, _menuScores || stats && !menu);
-            var round = new RoundReadout(live, slot, settings);
             // The guest counts as in control only while grounded, jumping or diving. Any other
             // movement state produces the "Treffer!" prompt while running.
-            Present(round, menu, settings.AtMeetingPoint(motion.Position, grounded),
+            Present(new RoundReadout(live, slot, settings), menu, settings.AtMeetingPoint(motion.Position, grounded),
                 inside, stats, pad, grounded
                     || motion.State == Player.MovementState.Jumping
                     || motion.State == Player.MovementState.Diving);
@@ -301,8 +298,8 @@ namespace TheLastJump.UI
             var countdown = game.State == RoundState.Countdown;
             var gathering = game.State == RoundState.Gathering;
             var won = game.State == RoundState.Finished && game.HasResult;
-            var out_ = running && game.Eliminated;
-            _watching = !game.Playing | out_;
+            var eliminated = running && game.Eliminated;
+            _watching = !game.Playing | eliminated;
             // A team-pick round where this player has no team yet (Team 0) blocks keeper choice
             // and shows the armband prompt instead.
             var teamPreparation = game.Rules.Teams == TeamMode.Pick && game.Team == 0;
@@ -314,7 +311,7 @@ namespace TheLastJump.UI
             // During countdown and running, the arrow points to the rope while the player is
             // outside it and in control. Otherwise it shows until the player reaches the keeper or
             // meeting point.
-            var compass = !paused && !stats && game.Playing && !out_
+            var compass = !paused && !stats && game.Playing && !eliminated
                 && (countdown || running ? !inside && control : !atKeeper);
             // Reaching the keeper, a countdown or a pause ends the intro card for good.
             if (atKeeper || countdown || paused) _introUntil = 0;
@@ -353,7 +350,7 @@ namespace TheLastJump.UI
             else if (!game.Playing && running && game.Decision != 0)
                 _guide.ShowPrompt("Du schaust zu   ·   Die Entscheidung läuft");
             else if (!game.Playing) _guide.ShowPrompt("Du schaust zu   ·   Der Host kann dich freigeben");
-            else if (out_) _guide.ShowPrompt("Ausgeschieden   ·   Du schaust bis zur nächsten Runde zu");
+            else if (eliminated) _guide.ShowPrompt("Ausgeschieden   ·   Du schaust bis zur nächsten Runde zu");
             else if (gathering) ShowMeeting(game, near);
             else if (countdown)
                 _guide.ShowPrompt(inside ? "Bereit zum Sprung" : "Lauf zur Seilmitte");

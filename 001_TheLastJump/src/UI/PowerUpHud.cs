@@ -146,7 +146,7 @@ namespace TheLastJump.UI {
             _name.text = Names[icon];
             bool showKey = ready && !string.IsNullOrEmpty(key);
             _cap.gameObject.SetActive(showKey);
-            float capacity = 0f;
+            float indent = 0f;
             if (showKey) {
                 _key.text = key;
                 // The key cap is at least 42 wide, or else the rounded text width plus 22; a
@@ -154,18 +154,18 @@ namespace TheLastJump.UI {
                 float keyWidth = Mathf.Max(42f, Mathf.Ceil(_key.preferredWidth) + 22f);
                 _cap.sizeDelta = _key.rectTransform.sizeDelta = new Vector2(keyWidth, 31f);
                 // Shifts the action label right by the cap width plus a 13 gap.
-                capacity = keyWidth + 13f;
+                indent = keyWidth + 13f;
             }
             // Priority order is already active, then aiming (with or without a target), then aim
             // needed, then activate with a key, else ready.
             _action.text = !ready ? "Schon aktiv" : _aiming ? (_targeted ? "Loslassen" : "Kein Ziel im Blick")
                 : TrickRules.NeedsAim(held) ? "Halten zum Zielen" : showKey ? "Aktivieren" : "Bereit";
             _action.color = ready ? Cream : Mint;
-            _action.rectTransform.anchoredPosition = new Vector2(114f + capacity, 13f);
-            float text = Mathf.Max(_name.preferredWidth, capacity + _action.preferredWidth);
+            _action.rectTransform.anchoredPosition = new Vector2(114f + indent, 13f);
+            float textWidth = Mathf.Max(_name.preferredWidth, indent + _action.preferredWidth);
             // Card width is the 114 left column plus at least 150 of text plus a 21 margin; text
             // of 200 gives 335.
-            _card.sizeDelta = new Vector2(114f + Mathf.Max(150f, Mathf.Ceil(text)) + 21f, 98f);
+            _card.sizeDelta = new Vector2(114f + Mathf.Max(150f, Mathf.Ceil(textWidth)) + 21f, 98f);
         }
 
         static RectTransform Rect(RectTransform parent, string name, float x, float y, float width, float height) {

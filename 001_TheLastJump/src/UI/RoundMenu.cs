@@ -295,9 +295,9 @@ namespace TheLastJump.UI
             if (viewport.x < 32f || viewport.y < 32f) return;
             // Example: a 400×400 sheet at HUD 100 gives min(1.0, 368/434 ≈ 0.85, 368/500 ≈ 0.74) =
             // 0.74. A 1920×1080 sheet stays at the cap of 1.0.
-            const float natural = 434f, preferred = 500f;
+            const float cardWidth = 434f, cardHeight = 500f;
             var scale = Mathf.Min(SceneFlow.Options.Hud * 0.01f,
-                Mathf.Min((viewport.x - 32f) / natural, (viewport.y - 32f) / preferred));
+                Mathf.Min((viewport.x - 32f) / cardWidth, (viewport.y - 32f) / cardHeight));
             _pauseSheet.Q("pause-card").style.scale = new Scale(new Vector3(scale, scale, 1f));
         }
 

@@ -575,31 +575,31 @@ namespace TheLastJump.UI
                 for (int i = 0; i < count; i++)
                     if ((starts & (1 << i)) != 0) gaps++;
                 // Dense boards get slimmer headings.
-                float card = count > 6 ? 48 : 65;
+                float headingHeight = count > 6 ? 48 : 65;
                 // The height left after the headings is shared out among the rows.
-                float remaining = 599 - gaps * card;
-                // With four rows and two headings, card is 65, remaining is 469 and step is
-                // min(112, 117) = 112. Twelve rows under three headings give card 48, remaining
+                float remaining = 599 - gaps * headingHeight;
+                // With four rows and two headings, headingHeight is 65, remaining is 469 and step is
+                // min(112, 117) = 112. Twelve rows under three headings give headingHeight 48, remaining
                 // 455 and step 37.
                 float step = count == 0 ? 0 : Mathf.Min(112, Mathf.Floor(remaining / count));
                 // Those cases give bottoms of 201 + 448 + 130 = 779 and 201 + 444 + 144 = 789.
-                float bottom = 201 + step * count + gaps * card;
+                float bottom = 201 + step * count + gaps * headingHeight;
                 // World faces keep the full board height, while the overlay panel shrinks to its
                 // content so the scaling in Present fits it.
                 _root.sizeDelta = new(Width, _world ? Height : bottom);
                 _headers.gameObject.SetActive(count != 0);
                 _empty.gameObject.SetActive(count == 0);
                 // The text size follows the row height.
-                int pitch = Mathf.Min(53, Mathf.FloorToInt(step * 0.68f));
+                int textSize = Mathf.Min(53, Mathf.FloorToInt(step * 0.68f));
                 float top = 181;
                 for (int i = 0; i < _rows.Length; i++)
                 {
-                    // Each heading takes card height just above the row it starts, pushing that
+                    // Each heading takes headingHeight just above the row it starts, pushing that
                     // row down.
                     if ((starts & (1 << i)) != 0)
                     {
-                        (_headings[i] ??= new(this, i)).Place(top, card);
-                        top += card;
+                        (_headings[i] ??= new(this, i)).Place(top, headingHeight);
+                        top += headingHeight;
                     }
                     else
                         _headings[i]?.Hide();
@@ -614,7 +614,7 @@ namespace TheLastJump.UI
                         var row = At(_root, $"Place {i + 1}", 35, 0, 1466, 0);
                         _rows[i] = Fill(row, Cream);
                         for (int c = 0; c < Titles.Length; c++)
-                            _labels[i, c] = Column(row, c, pitch, Cream);
+                            _labels[i, c] = Column(row, c, textSize, Cream);
                     }
                     var rect = _rows[i].rectTransform;
                     rect.gameObject.SetActive(true);
@@ -625,24 +625,24 @@ namespace TheLastJump.UI
                     // row is centred vertically on its step.
                     rect.anchoredPosition = new(768, -top - step * 0.5f);
                     for (int c = 0; c < Titles.Length; c++)
-                        _labels[i, c].fontSize = c == 1 ? Mathf.Min(pitch + 6, (int)(step * 0.78f)) : pitch;
+                        _labels[i, c].fontSize = c == 1 ? Mathf.Min(textSize + 6, (int)(step * 0.78f)) : textSize;
                     // Slot marks appear only when there are no teams and more than one row.
-                    ArrangeCourier(i, pitch, count > 1 && !teams);
+                    ArrangeCourier(i, textSize, count > 1 && !teams);
                     top += step;
                 }
             }
 
-            /// Places the courier's name, and when grouped, the slot mark before it.
-            void ArrangeCourier(int index, int size, bool group)
+            /// Places the courier's name, and with showMark, the slot mark before it.
+            void ArrangeCourier(int index, int size, bool showMark)
             {
                 var text = _labels[index, 0];
                 // For size 53, the inset is 72, so the name spans 514 of column 0's 586 units.
-                float inset = group ? Mathf.Round(1.35f * size) : 0;
+                float inset = showMark ? Mathf.Round(1.35f * size) : 0;
                 float width = Edges[1] - Edges[0] - 34 - inset;
                 text.fontSize = Mathf.Min(size, 49);
                 text.rectTransform.sizeDelta = new(width, 70);
                 text.rectTransform.anchoredPosition = new(34 + inset + width * 0.5f, 0);
-                if (!group)
+                if (!showMark)
                 {
                     if (_seams[index]) _seams[index].gameObject.SetActive(false);
                     return;

@@ -71,10 +71,10 @@ namespace TheLastJump.UI
             {
                 // Custom is treated as High, and the wrap count of 4 keeps the result within
                 // Low..Ultra. Custom + 1 gives Ultra, and Ultra + 1 gives Low.
-                var base_ = Graphics.Preset == GraphicsOptions.Custom
+                var current = Graphics.Preset == GraphicsOptions.Custom
                     ? GraphicsOptions.High
                     : Graphics.Preset;
-                Graphics.SetPreset(Wrap(base_ + step, GraphicsOptions.Custom));
+                Graphics.SetPreset(Wrap(current + step, GraphicsOptions.Custom));
                 ShowGraphics();
             });
             // Wrap counts match the ranges GraphicsOptions.IsValid checks: three levels for
